@@ -147,11 +147,11 @@ namespace Evmelix.Logging
 
         public static void CloseLoggers()
         {
-            // Disposes writers but leaves them in the dictionary, so later lookups return disposed
-            // objects.
+            // Disposes writers and drops them, so a later load builds fresh ones.
             Dictionary<string, ILogWriter>.Enumerator itr = m_loggers.GetEnumerator();
             while (itr.MoveNext())
                 itr.Current.Value.Dispose();
+            m_loggers.Clear();
         }
 
         public static void CloseLogger(string loggername, string message)
@@ -232,16 +232,13 @@ namespace Evmelix.Logging
                             logger.Info.DateSpawn = (DateSpawnType)Enum.Parse(typeof(DateSpawnType), dateSpawn);
                             
                             m_loggers.Add(name, logger);
+                            logger.ActivateLogger();
                         }
                         else
                         {
                             // Otherwise retrieve the logger from the loggers list.
                             logger = m_loggers[name];
                         }
-
-                        // Unlike the bulk load, activation runs again even when the logger was
-                        // already registered.
-                        logger.ActivateLogger();
 
                         return logger;
                     }

@@ -283,14 +283,15 @@ namespace Evmelix.Logging
         }
 
         /// <summary>
-        /// Looks only in the base folder without the date part, so files in dated subfolders are
-        /// not listed; errors give an empty array.
+        /// Looks in the base folder without the date part and, with DateSpawn Directory, in its
+        /// dated subfolders; errors give an empty array.
         /// </summary>
         public string[] GetOldLogFiles()
         {
             try
             {
-                return Directory.GetFiles(this.GetLogDirectoryWithoutDate(), "*.LOG");
+                return Directory.GetFiles(this.GetLogDirectoryWithoutDate(), "*.LOG",
+                    DateSpawn == DateSpawnType.Directory ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
             }
             catch
             {

@@ -222,8 +222,7 @@ namespace Evmelix.Logging
                     // file.
                     foreach (string str3 in oldLogFiles)
                     {
-                        string directoryName = Path.GetDirectoryName(str3);
-                        string str5 = directoryName.Substring(directoryName.LastIndexOf(@"\") + 1);
+                        string str5 = Path.GetFileName(Path.GetDirectoryName(str3));
                         if (!this.dateComboBox.Items.Contains(str5))
                         {
                             this.dateComboBox.Items.Add(str5);

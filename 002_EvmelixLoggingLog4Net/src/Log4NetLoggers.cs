@@ -155,14 +155,14 @@ namespace Evmelix.Logging.Log4Net
             {
                 case LogLevelThreshold.Error:
                     return Level.Error;
-                case LogLevelThreshold.Info:
+                case LogLevelThreshold.Message:
                     return Level.Info;
                 case LogLevelThreshold.Warning:
                     return Level.Warn;
-                case LogLevelThreshold.Off:
+                case LogLevelThreshold.None:
                     return Level.Off;
-                case LogLevelThreshold.Debug:
-                    // Debug maps to All, so every level, including any below Debug, passes the
+                case LogLevelThreshold.All:
+                    // All maps to log4net's All, so every level, including any below Debug, passes the
                     // threshold.
                     return Level.All;
                 // Any unlisted threshold value falls back to logging errors only.

@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Evmelix.Logging;
+using Xunit;
+
+namespace Evmelix.Tests
+{
+    public class ViewLogsTests
+    {
+        private const string BASIC = "Evmelix.Logging.BasicLoggers.TextFileLogger";
+
+        [Fact]
+        public void SingleLogViewerShowsTheLogTextAndLinksItsVolumes()
+        {
+            string folder = LogFolders.LogFolder("volumes");
+            Directory.CreateDirectory(folder);
+            string[] files = new[] { "Volumes.LOG", "Volumes.LOG.1", "Volumes.LOG.2" }.Select(f => Path.Combine(folder, f)).ToArray();
+            foreach (string file in files)
+                File.WriteAllText(file, "Text of " + Path.GetFileName(file));
+            ILogViewerGroup viewers = LogViewerManager.LoadViewers(LogFolders.WriteConfig(
+                LogFolders.Logger("Volumes", "volumes", BASIC), LogFolders.Logger("Empty", "volumes", BASIC)));
+
+            using (SingleLogViewerForm form = new SingleLogViewerForm(viewers["Volumes"]))
+            using (SingleLogViewerPanel panel = new SingleLogViewerPanel(viewers["Volumes"], DateTime.Today))
+            {
+                Assert.Equal("Log: Volumes", form.Text);
+                Assert.Equal("Text of Volumes.LOG", panel.LogText);
+                LinkLabel volumes = viewers["Volumes"].Volumes;
+                Assert.Equal("1, 2, 3", volumes.Text);
+                Assert.Equal(files.Select(Path.GetFileName), volumes.Links.Cast<LinkLabel.Link>().Select(l => Path.GetFileName((string)l.LinkData)).OrderBy(f => f));
+            }
+
+            viewers["Empty"].LoadViewerWindow();
+            Assert.Equal("Sorry, no logs were found for Empty on " + DateTime.Today.ToString("dd/MM/yyyy"), viewers["Empty"].Volumes.Text);
+            Assert.Null(viewers["Missing"]);
+        }
+
+        [Fact]
+        public void MultiLogViewerListsTheDatesAndLoadsTheChosenOne()
+        {
+            string fileFolder = LogFolders.LogFolder("multifile");
+            string directoryFolder = LogFolders.LogFolder("multidir");
+            foreach (string day in new[] { "2026-01-01", "2026-01-02" })
+            {
+                Directory.CreateDirectory(Path.Combine(directoryFolder, day));
+                File.WriteAllText(Path.Combine(directoryFolder, day, "ByDirectory.LOG"), "Folder of " + day);
+                Directory.CreateDirectory(fileFolder);
+                File.WriteAllText(Path.Combine(fileFolder, "ByFile." + day + ".LOG"), "File of " + day);
+            }
+            ILogViewerGroup viewers = LogViewerManager.LoadViewers(LogFolders.WriteConfig(
+                LogFolders.Logger("ByDirectory", "multidir", BASIC, "datespawn='Directory'"),
+                LogFolders.Logger("ByFile", "multifile", BASIC, "datespawn='File'")));
+
+            foreach (string name in new[] { "ByDirectory", "ByFile" })
+            {
+                using (MultiLogViewerPanel panel = new MultiLogViewerPanel(viewers, name, new DateTime(2026, 1, 1)))
+                {
+                    Assert.Equal(name, panel.LogName);
+                    Assert.Equal("2026-01-01", panel.LogDate);
+                    Assert.EndsWith("of 2026-01-01", panel.LogText);
+                }
+            }
+        }
+    }
+}
