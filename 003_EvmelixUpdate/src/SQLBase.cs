@@ -202,7 +202,7 @@ namespace Evmelix.Update
         public static Configuration[] GetConfigurations()
         {
             // Each subkey name is used as a configuration id.
-            string[] subKeys = Registry.GetSubKeyNames("SOFTWARE\\FenmeVia\\Configurations\\", true);
+            string[] subKeys = Registry.GetSubKeyNames(Registry.KeyConfigurations, true);
             List<Configuration> list = new List<Configuration>();
             foreach (string subKey in subKeys)
             {
@@ -215,7 +215,7 @@ namespace Evmelix.Update
         {
             // A missing Role value reads as "SERVER". The comparison is case-insensitive through
             // ToUpper, and any unrecognised text maps to Standalone.
-            string role = Registry.GetRegistryString(@"SOFTWARE\FenmeVia\Setup", "Role", "SERVER", true).ToUpper();
+            string role = Registry.GetRegistryString(Registry.KeyEvmelix + "Setup", "Role", "SERVER", true).ToUpper();
             switch (role)
             {
                 case "MOBILE":

@@ -14,7 +14,7 @@ namespace Evmelix.Update
         /// <summary>
         /// Root key for both the install directory and the per-configuration subkeys read below.
         /// </summary>
-        private const string _evmelixKey = @"SOFTWARE\FenmeVia";
+        private static readonly string _evmelixKey = Registry.KeyEvmelix.TrimEnd('\\');
         /// <summary>
         /// WriteLog replaces this value with SAPASSWORD before anything is logged.
         /// </summary>
@@ -34,7 +34,7 @@ namespace Evmelix.Update
         {
             bool returnVal = false;
             // The configuration id becomes a subkey name, so config "7" reads
-            // SOFTWARE\FenmeVia\Configurations\7.
+            // Configurations\7 under Registry.KeyEvmelix.
             RegistryKey reg =
                 ReadRegistryKey(string.Format(@"{0}\Configurations\{1}", _evmelixKey, config));
             if (reg != null)
