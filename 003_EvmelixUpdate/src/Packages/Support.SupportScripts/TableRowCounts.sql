@@ -1,0 +1,2 @@
+PRINT 'Rows in each table'
+EXEC dbo.usp_Support_TableRowCounts

@@ -1,0 +1,2 @@
+PRINT 'Refreshing the content statistics'
+EXEC sp_updatestats

@@ -1,0 +1,1 @@
+SELECT title, sql FROM #CollationScripts ORDER BY id
