@@ -1,0 +1,125 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using Evmelix.CSVFile;
+using Evmelix.Update;
+using Xunit;
+using Settings = Evmelix.Update.Registry;
+
+namespace Evmelix.Tests
+{
+    public class UpdaterRulesTests
+    {
+        /// <summary>The schema window's own script handling, reached as a subclass.</summary>
+        private class SchemaWindow : ProgressSchema
+        {
+            public SchemaWindow() : base(true) { }
+            public ScriptItem[] Compile(string zip) { return CompileScripts(zip); }
+            public void Execute(SQL conn, ScriptItem[] scripts, int schemaVersion) { ExecuteScripts(conn, scripts, schemaVersion, ""); }
+        }
+
+        [Fact]
+        public void PrepareScriptSplitsAtGoAndNamesEachBatch()
+        {
+            string script = string.Join("\n", "PRINT 'Adding tables'", "CREATE TABLE a (x INT)", "  go  ", "GO",
+                "CREATE TABLE b (y INT)", "GO", "SELECT 1");
+            ScriptItem[] batches = Data.PrepareScript(new ScriptItem(3, "Tables.sql", "", script, "Schema.zip", 1, 2, "tag"), "Updating");
+
+            Assert.Equal(new[] { "CREATE TABLE a (x INT)", "CREATE TABLE b (y INT)", "SELECT 1" }, batches.Select(b => b.Script.Trim()));
+            Assert.Equal(new[] { "Updating" + Environment.NewLine + "Adding tables...", "Updating" + Environment.NewLine + "Part 2...", "Updating" + Environment.NewLine + "Part 3..." },
+                batches.Select(b => b.ProgressMessage));
+            Assert.All(batches, b => Assert.Equal(new object[] { 3, "Tables", 1, 2, "tag" }, new object[] { b.Id, b.Name, b.SchemaMin, b.SchemaMax, b.Tag }));
+            Assert.Equal("Single...", Data.PrepareScript(new ScriptItem("One", "SELECT 1"), "Single").Single().ProgressMessage);
+        }
+
+        [Fact]
+        public void CompiledScriptsRunOnlyInsideTheirSchemaRange()
+        {
+            using (SchemaWindow window = new SchemaWindow())
+            {
+                ScriptItem[] scripts = window.Compile("Schema.Schema.zip");
+                Assert.Equal(2, scripts.Length);
+                Assert.All(scripts, s => Assert.Equal(new[] { 412, 412 }, new[] { s.SchemaMin, s.SchemaMax }));
+                Assert.Equal("01_UpdateHistory" + Environment.NewLine + "Adding the schema update history...", scripts[0].ProgressMessage);
+
+                // Outside the range nothing reaches the connection, which has none to run on.
+                SQL unconnected = new SQL(SQL.Database.Previous, "");
+                window.Execute(unconnected, scripts, 411);
+                window.Execute(unconnected, scripts, 413);
+                Assert.ThrowsAny<Exception>(() => window.Execute(unconnected, scripts, 412));
+            }
+        }
+
+        [Fact]
+        public void OnlyThisMachinesConfigurationsAreListedAndServersSplitIntoMachineAndInstance()
+        {
+            Updater.SetSetting(Settings.KeyConfigurations + "01", "Server", @"LOCALHOST\SQLEXPRESS ");
+            Updater.SetSetting(Settings.KeyConfigurations + "02", "Server", Environment.MachineName.ToLower());
+            Updater.SetSetting(Settings.KeyConfigurations + "03", "Server", "elsewhere");
+            try
+            {
+                var configurations = Data.GetConfigurations();
+                Assert.Equal(new[] { "01", "02" }, configurations.Select(c => c.Id).OrderBy(id => id));
+                Configuration named = configurations.Single(c => c.Id == "01");
+                Assert.Equal(new[] { "LOCALHOST", "SQLEXPRESS" }, new[] { named.ServerMachineName, named.ServerInstanceName });
+            }
+            finally
+            {
+                Updater.RemoveSetting(Settings.KeyEvmelix);
+            }
+
+            Configuration given = Data.GetConfigurations("server", "EVMELIX", "EVMELIX_DMS").Single();
+            Assert.Equal(new[] { "", "server", "", "server", "EVMELIX_DMS" },
+                new[] { given.Id, given.ServerMachineName, given.ServerInstanceName, given.DmsServer, given.DmsDatabase });
+        }
+
+        [Fact]
+        public void ValuesBecomeSqlLiteralsAndRowsInsertStatements()
+        {
+            Assert.Equal("'O''Neil'", SQLBase.ToSqlString("O'Neil  ", false));
+            Assert.Equal("NULL", SQLBase.ToSqlString("", true));
+            Assert.Equal("NULL", SQLBase.ToSqlString(0, true));
+            Assert.Equal("0", SQLBase.ToSqlString(0, false));
+            Assert.Equal("'2012-01-17 08:30:00'", SQLBase.ToSqlString(new DateTime(2012, 1, 17, 8, 30, 0, 250), false));
+            Assert.Equal("NULL", SQLBase.ToSqlString(new DateTime(1899, 12, 30), true));
+            Assert.Equal("0x4142", SQLBase.ToSqlString("AB", "byte[]", false));
+            Assert.Equal("1", SQLBase.ToSqlString("true", "bool", false));
+            Assert.Equal("NULL", SQLBase.ToSqlString("not a number", "decimal", true));
+
+            DbfToSqlScriptBuilder builder = new DbfToSqlScriptBuilder("cm_drug");
+            Assert.Null(builder.ToString());
+            builder.AddColumn(new DbfToSqlColumnItem("CODE", false, "code", false, false, "int", false), 7);
+            builder.AddColumn(new DbfToSqlColumnItem("NAME", false, "name", false, true, "string", false), "Tea's");
+            Assert.Equal("INSERT INTO cm_drug(code,name) VALUES(7,'Tea''s')", builder.ToString());
+        }
+
+        [Fact]
+        public void TheCsvReaderHandlesQuotesLineBreaksHeadingsAndSkippedLines()
+        {
+            string file = Path.Combine(Updater.Root, "rules.csv");
+            File.WriteAllText(file, string.Join("\n", "skipped line", "Name,Note", "\"Smith, J\",\"said \"\"hi\"\"\"", "Plain,\"two", "lines\"", "Short"));
+
+            DataTable table = new EvmelixCSVFileReader(file, ',', '"', 1, true).ParseAllRows();
+
+            Assert.Equal(new[] { "Name", "Note" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal(new object[] { "Smith, J", "said \"hi\"" }, table.Rows[0].ItemArray);
+            Assert.Equal(new object[] { "Plain", "two\nlines" }, table.Rows[1].ItemArray);
+            Assert.Equal(new object[] { "Short", DBNull.Value }, table.Rows[2].ItemArray);
+            Assert.Equal(3, table.Rows.Count);
+        }
+
+        [Fact]
+        public void LogWriteReachesTheNamedLogOrFallsBackToTheFirst()
+        {
+            string named = "Named " + Guid.NewGuid();
+            string unknown = "Unknown " + Guid.NewGuid();
+            Func.LogWrite(named, false, Func.LoggingLevel.Warning, "EvmelixSupportScript");
+            Func.LogWrite(unknown, false, Func.LoggingLevel.Info, "NoSuchLog");
+
+            Assert.Contains(named, Updater.LogText("EvmelixSupportScript"));
+            Assert.Contains(unknown, Updater.LogText("EvmelixDatabaseUpdate"));
+            Assert.DoesNotContain(unknown, Updater.LogText("EvmelixSupportScript"));
+        }
+    }
+}
