@@ -1,2 +1,0 @@
-PRINT 'Refreshing the content statistics'
-EXEC sp_updatestats

@@ -1,2 +1,0 @@
-IF OBJECT_ID(N'tempdb..#CollationScripts') IS NOT NULL DROP TABLE #CollationScripts;
-CREATE TABLE #CollationScripts (id INT IDENTITY PRIMARY KEY, title NVARCHAR(200) NOT NULL, sql NVARCHAR(MAX) NOT NULL);

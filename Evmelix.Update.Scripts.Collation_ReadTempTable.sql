@@ -1,1 +1,0 @@
-SELECT title, sql FROM #CollationScripts ORDER BY id
