@@ -69,7 +69,8 @@ namespace Evmelix.Logging
             }
             else
             {
-                Process.Start("notepad.exe", this.viewerPanel.Log.Info.LogPath);
+                // Quoted, so a path with spaces or backslashes reaches Notepad as one argument.
+                Process.Start("notepad.exe", "\"" + this.viewerPanel.Log.Info.LogPath + "\"");
             }
         }
 
