@@ -11,6 +11,10 @@ namespace Evmelix.Tests
 {
     public class UpdaterRulesTests
     {
+        // Touched first, so that TEMP and Mono's registry point at the test run's folders before
+        // the program's classes read them.
+        private static readonly string Root = Updater.Root;
+
         /// <summary>The schema window's own script handling, reached as a subclass.</summary>
         private class SchemaWindow : ProgressSchema
         {
@@ -97,7 +101,7 @@ namespace Evmelix.Tests
         [Fact]
         public void TheCsvReaderHandlesQuotesLineBreaksHeadingsAndSkippedLines()
         {
-            string file = Path.Combine(Updater.Root, "rules.csv");
+            string file = Path.Combine(Root, "rules.csv");
             File.WriteAllText(file, string.Join("\n", "skipped line", "Name,Note", "\"Smith, J\",\"said \"\"hi\"\"\"", "Plain,\"two", "lines\"", "Short"));
 
             DataTable table = new EvmelixCSVFileReader(file, ',', '"', 1, true).ParseAllRows();
