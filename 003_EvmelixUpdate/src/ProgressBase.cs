@@ -124,7 +124,7 @@ namespace Evmelix.Update
             List<ScriptItem> scripts = new List<ScriptItem>();
             using (ZipFile zip = Zipping.OpenMem(scriptZip))
             {
-                foreach (string name in Zipping.ListMem(scriptZip)
+                foreach (string name in zip.EntryFileNames
                     .Where(n => n.EndsWith(".sql", StringComparison.OrdinalIgnoreCase))
                     .OrderBy(n => n, StringComparer.OrdinalIgnoreCase))
                 {
