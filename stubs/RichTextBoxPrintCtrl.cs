@@ -17,7 +17,11 @@ namespace Evmelix.Logging
         public int Print(int charFrom, int charTo, PrintPageEventArgs e)
         {
             string text = this.Text.Substring(charFrom, charTo - charFrom);
-            RectangleF area = e.MarginBounds;
+            // A printer's Graphics need not draw in the hundredths of an inch that MarginBounds
+            // is given in: measure and draw in points, a unit of known size, on every device.
+            e.Graphics.PageUnit = GraphicsUnit.Point;
+            Rectangle margins = e.MarginBounds;
+            RectangleF area = new RectangleF(margins.X * 0.72f, margins.Y * 0.72f, margins.Width * 0.72f, margins.Height * 0.72f);
             // Whole lines only, so a line cut at the bottom margin starts the next page.
             using (StringFormat format = new StringFormat(StringFormatFlags.LineLimit))
             {

@@ -268,13 +268,16 @@ namespace Evmelix.Logging
 
         /// <summary>
         /// Matches files starting with that day's log name, which also picks up rolled copies such
-        /// as "App.LOG.1". Any I/O error, including a missing folder, yields an empty array.
+        /// as "App.LOG.1", in name order. Any I/O error, including a missing folder, yields an
+        /// empty array.
         /// </summary>
         public string[] GetOldLogFiles(DateTime date)
         {
             try
             {
-                return Directory.GetFiles(this.GetLogDirectory(date), String.Format("{0}*", GetLogFile(date)));
+                string[] files = Directory.GetFiles(this.GetLogDirectory(date), String.Format("{0}*", GetLogFile(date)));
+                Array.Sort(files, StringComparer.OrdinalIgnoreCase);
+                return files;
             }
             catch
             {
@@ -284,14 +287,16 @@ namespace Evmelix.Logging
 
         /// <summary>
         /// Looks in the base folder without the date part and, with DateSpawn Directory, in its
-        /// dated subfolders; errors give an empty array.
+        /// dated subfolders, in name order; errors give an empty array.
         /// </summary>
         public string[] GetOldLogFiles()
         {
             try
             {
-                return Directory.GetFiles(this.GetLogDirectoryWithoutDate(), "*.LOG",
+                string[] files = Directory.GetFiles(this.GetLogDirectoryWithoutDate(), "*.LOG",
                     DateSpawn == DateSpawnType.Directory ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+                Array.Sort(files, StringComparer.OrdinalIgnoreCase);
+                return files;
             }
             catch
             {

@@ -49,6 +49,8 @@ namespace Evmelix.Logging.Log4Net
             //create the full filename
             string filename = Path.Combine(logpath, Info.LogFile);
             ILoggerRepository logrepo = GetRepository(Info.Name);
+            // A reused repository still holds the appender of an earlier writer of this name.
+            logrepo.ResetConfiguration();
 
             //specify a threshold for logging
             Level level = GetLevel(Info.Level);
@@ -79,9 +81,7 @@ namespace Evmelix.Logging.Log4Net
                 appender.LockingModel = new RollingFileAppender.MinimalLock();
                 appender.ActivateOptions();
 
-                // The repository gets this appender as its root appender; calling ActivateLogger
-                // again on the same name adds another appender to the reused repository, so each
-                // message may be written more than once.
+                // The repository gets this appender as its only root appender.
                 BasicConfigurator.Configure(logrepo, appender);
             }
             else
@@ -123,8 +123,9 @@ namespace Evmelix.Logging.Log4Net
 
         public override void Dispose()
         {
-            // Only the reference is dropped; the repository and its appender stay configured, so a
-            // later ActivateLogger with the same name reuses them.
+            // Only the reference is dropped; the repository and its appender stay configured until
+            // a later ActivateLogger with the same name resets the repository and configures it
+            // again.
             m_log = null;
         }
 
@@ -140,7 +141,7 @@ namespace Evmelix.Logging.Log4Net
             try
             {
                 // GetRepository throws LogException when no repository of that name exists yet,
-                // which is the cue to create it; a repository that already exists is reused as is.
+                // which is the cue to create it; a repository that already exists is reused.
                 return LogManager.GetRepository(name);
             }
             catch (LogException)

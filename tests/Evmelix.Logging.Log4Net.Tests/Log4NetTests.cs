@@ -65,14 +65,17 @@ namespace Evmelix.Tests
         [Fact]
         public void LoadingAConfiguredLoggerAgainAddsNoSecondAppender()
         {
-            string folder = LogFolders.LogFolder("appconfig");
+            // Read first: it points PUBLIC at the run's folder before the writer is built.
+            string file = Path.Combine(LogFolders.LogFolder("appconfig"), "AppConfigured.LOG");
             LogWriterManager.LoadLoggers(new[] { "AppConfigured" });
             ILogWriter writer = LogWriterManager.LoadLoggers(new[] { "AppConfigured" })["AppConfigured"];
             Assert.Same(writer, LogWriterManager.LoadLogger("AppConfigured"));
+            LogWriterManager.CloseLoggers();
+            writer = LogWriterManager.LoadLoggers(new[] { "AppConfigured" })["AppConfigured"];
             writer.Message("Once");
             writer.Dispose();
 
-            Assert.Equal(new[] { "INFO: Once" }, Lines("appconfig", "AppConfigured.LOG"));
+            Assert.Equal(new[] { "INFO: Once" }, File.ReadAllLines(file));
         }
 
         [Fact]

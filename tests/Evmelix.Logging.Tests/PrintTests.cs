@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing.Printing;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using Evmelix.Logging;
@@ -29,30 +31,38 @@ namespace Evmelix.Tests
             }
         }
 
-        private static RichTextBoxPrintCtrl LongText()
+        private static void Run(string program, string arguments)
         {
-            return new RichTextBoxPrintCtrl { Text = string.Join("\n", Enumerable.Range(1, 300).Select(i => "Log line " + i)) };
+            using (Process process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false }))
+            {
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
         }
 
+        /// <summary>
+        /// Prints through Mono's printer path (the PostScript a printer is sent, here to a file) and
+        /// reads the printed text back.
+        /// </summary>
         [Fact]
-        public void ALongLogPrintsOnSeveralPagesWithEveryCharacterOnce()
+        public void ALongLogPrintsEveryLineWhole()
         {
-            RichTextBoxPrintCtrl ctrl = LongText();
-            RecordingDocument document = new RecordingDocument(ctrl);
+            string[] lines = Enumerable.Range(1, 148).Select(i => string.Format("2026-12-14 07:27:53 INFO: Entry {0:D3} of the printed log, with a few words........", i)).ToArray();
+            string file = Path.Combine(LogFolders.Public, "printed");
+            RichTextBoxPrintDocument document = new RichTextBoxPrintDocument(new RichTextBoxPrintCtrl { Text = string.Join("\n", lines) });
+            document.PrinterSettings.PrintToFile = true;
+            document.PrinterSettings.PrintFileName = file + ".ps";
             document.Print();
 
-            Assert.True(document.Pages.Count > 1);
-            Assert.Equal(0, document.Pages[0].Item1);
-            for (int i = 1; i < document.Pages.Count; i++)
-                Assert.Equal(document.Pages[i - 1].Item2, document.Pages[i].Item1);
-            Assert.All(document.Pages, p => Assert.True(p.Item2 > p.Item1));
-            Assert.Equal(ctrl.TextLength, document.Pages.Last().Item2);
+            Run("ps2pdf", file + ".ps " + file + ".pdf");
+            Run("pdftotext", file + ".pdf " + file + ".txt");
+            Assert.Equal(lines, File.ReadAllLines(file + ".txt").Select(l => l.Trim('\f')).Where(l => l.Length > 0));
         }
 
         [Fact]
         public void ASelectionPrintsOnlyItsRange()
         {
-            RichTextBoxPrintCtrl ctrl = LongText();
+            RichTextBoxPrintCtrl ctrl = new RichTextBoxPrintCtrl { Text = string.Join("\n", Enumerable.Range(1, 300).Select(i => "Log line " + i)) };
             ctrl.Select(100, 50);
             RecordingDocument document = new RecordingDocument(ctrl);
             document.PrinterSettings.PrintRange = PrintRange.Selection;

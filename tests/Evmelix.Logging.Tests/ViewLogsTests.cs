@@ -16,7 +16,7 @@ namespace Evmelix.Tests
         {
             string folder = LogFolders.LogFolder("volumes");
             Directory.CreateDirectory(folder);
-            string[] files = new[] { "Volumes.LOG", "Volumes.LOG.1", "Volumes.LOG.2" }.Select(f => Path.Combine(folder, f)).ToArray();
+            string[] files = new[] { "Volumes.LOG", "Volumes.LOG.1", "Volumes.LOG.2", "Volumes.LOG.3" }.Select(f => Path.Combine(folder, f)).ToArray();
             foreach (string file in files)
                 File.WriteAllText(file, "Text of " + Path.GetFileName(file));
             ILogViewerGroup viewers = LogViewerManager.LoadViewers(LogFolders.WriteConfig(
@@ -28,8 +28,8 @@ namespace Evmelix.Tests
                 Assert.Equal("Log: Volumes", form.Text);
                 Assert.Equal("Text of Volumes.LOG", panel.LogText);
                 LinkLabel volumes = viewers["Volumes"].Volumes;
-                Assert.Equal("1, 2, 3", volumes.Text);
-                Assert.Equal(files.Select(Path.GetFileName), volumes.Links.Cast<LinkLabel.Link>().Select(l => Path.GetFileName((string)l.LinkData)).OrderBy(f => f));
+                Assert.Equal("1, 2, 3, 4", volumes.Text);
+                Assert.Equal(files.Select(Path.GetFileName), volumes.Links.Cast<LinkLabel.Link>().Select(l => Path.GetFileName((string)l.LinkData)));
             }
 
             viewers["Empty"].LoadViewerWindow();
@@ -42,7 +42,8 @@ namespace Evmelix.Tests
         {
             string fileFolder = LogFolders.LogFolder("multifile");
             string directoryFolder = LogFolders.LogFolder("multidir");
-            foreach (string day in new[] { "2026-01-01", "2026-01-02" })
+            string[] days = { "2024-07-09", "2025-03-01", "2025-11-30", "2026-01-01", "2026-01-02" };
+            foreach (string day in days)
             {
                 Directory.CreateDirectory(Path.Combine(directoryFolder, day));
                 File.WriteAllText(Path.Combine(directoryFolder, day, "ByDirectory.LOG"), "Folder of " + day);
@@ -60,6 +61,7 @@ namespace Evmelix.Tests
                     Assert.Equal(name, panel.LogName);
                     Assert.Equal("2026-01-01", panel.LogDate);
                     Assert.EndsWith("of 2026-01-01", panel.LogText);
+                    Assert.Equal(days, ((ComboBox)panel.Controls.Find("dateComboBox", true)[0]).Items.Cast<string>());
                 }
             }
         }
