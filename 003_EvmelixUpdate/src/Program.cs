@@ -53,8 +53,13 @@ namespace Evmelix.Update
                     : new ProgressSupportScript(int.Parse(value("SUPPORT")));
             else
             {
-                Func.ErrorBox("Usage: Evmelix.Update.exe /SCHEMA[=mode] [/PRODUCT=MD|PS|BOTH] [/RESETSCHEMA=n] | /CONTENT | /MIGRATE [/MINIMISE] | "
-                    + "/SUPPORT=id | /PREUPGRADE=id | /POSTUPGRADE=id [/SERVER=name] [/DATABASE=name] [/DMSDATABASE=name] [/SILENT]");
+                string usage = "Usage: Evmelix.Update.exe /SCHEMA[=mode] [/PRODUCT=MD|PS|BOTH] [/RESETSCHEMA=n] | /CONTENT | /MIGRATE [/MINIMISE] | "
+                    + "/SUPPORT=id | /PREUPGRADE=id | /POSTUPGRADE=id [/SERVER=name] [/DATABASE=name] [/DMSDATABASE=name] [/SILENT]";
+                // A silent run has nobody to click a box away: the usage goes to the log.
+                if (silent)
+                    Func.LogWrite(usage, true);
+                else
+                    Func.ErrorBox(usage);
                 return 1;
             }
 

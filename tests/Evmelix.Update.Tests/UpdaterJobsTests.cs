@@ -132,6 +132,15 @@ namespace Evmelix.Tests
             Assert.Contains("Database update failed after", run.Item2);
         }
 
+        [Fact]
+        public void ASilentRunWithoutAJobLogsItsUsage()
+        {
+            Tuple<int, string> run = Updater.Run("EvmelixDatabaseUpdate", "/SILENT");
+
+            Assert.Equal(1, run.Item1);
+            Assert.Contains("Usage: Evmelix.Update.exe /SCHEMA", run.Item2);
+        }
+
         private static string RepositoryFolder()
         {
             string folder = AppDomain.CurrentDomain.BaseDirectory;

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
 using Evmelix.CSVFile;
 using Evmelix.Update;
+using Microsoft.SqlServer.TransactSql.ScriptDom;
 using Xunit;
 using Settings = Evmelix.Update.Registry;
 
@@ -11,9 +13,14 @@ namespace Evmelix.Tests
 {
     public class UpdaterRulesTests
     {
-        // Touched first, so that TEMP and Mono's registry point at the test run's folders before
-        // the program's classes read them.
-        private static readonly string Root = Updater.Root;
+        private static readonly string Root;
+
+        // Runs before any test of the class, so that TEMP and Mono's registry point at the test
+        // run's folders before the program's classes read them.
+        static UpdaterRulesTests()
+        {
+            Root = Updater.Root;
+        }
 
         /// <summary>The schema window's own script handling, reached as a subclass.</summary>
         private class SchemaWindow : ProgressSchema
@@ -53,6 +60,25 @@ namespace Evmelix.Tests
                 window.Execute(unconnected, scripts, 413);
                 Assert.ThrowsAny<Exception>(() => window.Execute(unconnected, scripts, 412));
             }
+        }
+
+        /// <summary>
+        /// The collation fix's scripts and the cleanup's delete, with their format slots filled as
+        /// their callers fill them, parse as T-SQL of SQL Server 2005, the oldest server the
+        /// schema update serves.
+        /// </summary>
+        [Fact]
+        public void TheCollationAndCleanupScriptsParseAsSqlServer2005TSql()
+        {
+            var scripts = EmbeddedData.ResourceListNamesPrefixed("Scripts.Collat", true)
+                .Select(name => string.Format(EmbeddedData.ResourceRead(name, false), "EVMELIX", "Latin1_General_CI_AS", 0, int.MinValue, 0))
+                .Concat(new[] { string.Format(EmbeddedData.ResourceRead("Scripts.EvmelixSchemaCleanupDeleteObject.sql", true), "IsView", "dbo", "old_view") });
+            Assert.All(scripts, script =>
+            {
+                IList<ParseError> errors;
+                new TSql90Parser(true).Parse(new StringReader(script), out errors);
+                Assert.Empty(errors);
+            });
         }
 
         [Fact]
