@@ -132,9 +132,10 @@ namespace Evmelix.Logging
         private void m_volumes_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             // This replaces the viewing control. Handlers of Reloaded must read ViewingPortal
-            // again to show it.
+            // again to show it; with none, the new control waits for the next read.
             this.m_viewingportal = this.SetupViewer((string)e.Link.LinkData);
-            this.Reloaded(this, new EventArgs());
+            if (this.Reloaded != null)
+                this.Reloaded(this, new EventArgs());
         }
         
         private Control m_viewingportal;

@@ -100,10 +100,10 @@ namespace Evmelix.Logging
                             logger.Info.DefaultAccess = bool.Parse(defaultAccess);
                             logger.Info.DateSpawn = (DateSpawnType)Enum.Parse(typeof(DateSpawnType), dateSpawn);
                             
-                            // Registered before activation, so if ActivateLogger throws, the entry
-                            // stays and later loads return it without activating it again.
-                            m_loggers.Add(loggerName, logger);
+                            // Registered only once activated, so if ActivateLogger throws, a later
+                            // load builds and activates the writer again.
                             logger.ActivateLogger();
+                            m_loggers.Add(loggerName, logger);
                         }
                         else
                         {
@@ -231,8 +231,8 @@ namespace Evmelix.Logging
                             logger.Info.DefaultAccess = bool.Parse(defaultAccess);
                             logger.Info.DateSpawn = (DateSpawnType)Enum.Parse(typeof(DateSpawnType), dateSpawn);
                             
-                            m_loggers.Add(name, logger);
                             logger.ActivateLogger();
+                            m_loggers.Add(name, logger);
                         }
                         else
                         {

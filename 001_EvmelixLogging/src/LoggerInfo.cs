@@ -209,10 +209,9 @@ namespace Evmelix.Logging
         {
             get
             {
-                // Cached after the first read, so with DateSpawn Directory this keeps the first
-                // day's folder; LogPath and GetLogDirectory do not cache.
-                if (String.IsNullOrEmpty(m_logDirectory))
-                    m_logDirectory = this.GetLogDirectory(DateTime.Today);
+                // Read again each time, so with DateSpawn Directory it follows the date and the
+                // current settings, as LogPath and LogFile do.
+                m_logDirectory = this.GetLogDirectory(DateTime.Today);
 
                 return m_logDirectory;
             }

@@ -137,7 +137,8 @@ namespace Evmelix.Logging
         {
             get
             {
-                if (this.m_CurrentLogger != null)
+                // A dated log with no files for any day has a current log but no view loaded.
+                if (this.m_CurrentLogger != null && this.m_logviewer.Panel1.Controls.Count > 0)
                 {
                     // Reads the ViewingPortal that Value_Reloaded puts first in Panel1.
                     return this.m_logviewer.Panel1.Controls[0].Text;
@@ -154,7 +155,7 @@ namespace Evmelix.Logging
                 // DateTime.MinValue and GetLogFile receives that.
                 DateTime d;
                 DateTime.TryParse(this.dateComboBox.Text, out d);
-                return Path.Combine(this.m_CurrentLogger.Info.LogDirectory, this.m_CurrentLogger.Info.GetLogFile(d));
+                return this.m_CurrentLogger.Info.GetLogPath(d);
             }
         }
 
@@ -163,6 +164,8 @@ namespace Evmelix.Logging
             this.logComboBox.Items.Clear();
             foreach (ILogViewer viewer in this.m_loggers.Values)
             {
+                // Removed first, so a viewer listed again by a later Add has one handler.
+                viewer.Reloaded -= new EventHandler(this.Value_Reloaded);
                 viewer.Reloaded += new EventHandler(this.Value_Reloaded);
                 this.logComboBox.Items.Add(viewer.Info.Name);
             }
@@ -259,6 +262,12 @@ namespace Evmelix.Logging
             if (disposing && (this.components != null))
             {
                 this.components.Dispose();
+            }
+            // The viewers outlive the panel, so they must not keep it.
+            if (disposing)
+            {
+                foreach (ILogViewer viewer in this.m_loggers.Values)
+                    viewer.Reloaded -= new EventHandler(this.Value_Reloaded);
             }
             base.Dispose(disposing);
         }

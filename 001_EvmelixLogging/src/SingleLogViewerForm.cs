@@ -83,13 +83,13 @@ namespace Evmelix.Logging
             else
             {
                 // The text is copied into a separate print control, so printing never touches the
-                // on-screen view.
-                RichTextBoxPrintCtrl richTextBoxPrintCtrl = new RichTextBoxPrintCtrl
+                // on-screen view. The control, document and dialog are disposed on leaving.
+                using RichTextBoxPrintCtrl richTextBoxPrintCtrl = new RichTextBoxPrintCtrl
                 {
                     Text = this.viewerPanel.LogText
                 };
-                RichTextBoxPrintDocument document = new RichTextBoxPrintDocument(richTextBoxPrintCtrl);
-                PrintDialog dialog = new PrintDialog
+                using RichTextBoxPrintDocument document = new RichTextBoxPrintDocument(richTextBoxPrintCtrl);
+                using PrintDialog dialog = new PrintDialog
                 {
                     AllowSelection = richTextBoxPrintCtrl.SelectionLength > 0,
                     AllowSomePages = false,

@@ -44,6 +44,9 @@ namespace Evmelix.Logging
             }
             set
             {
+                // The old viewer's reloads no longer draw here.
+                if (this.m_logger != null)
+                    this.m_logger.Reloaded -= new EventHandler(this.Value_Reloaded);
                 this.m_logger = value;
                 // Clearing the date makes ViewCurrentLog load the default window.
                 this.m_logDateTime = null;
@@ -53,6 +56,8 @@ namespace Evmelix.Logging
 
         public void SetLog(ILogViewer viewer, DateTime? logdate)
         {
+            if (this.m_logger != null)
+                this.m_logger.Reloaded -= new EventHandler(this.Value_Reloaded);
             this.m_logger = viewer;
             this.m_logDateTime = logdate;
             this.ViewCurrentLog();

@@ -115,8 +115,9 @@ namespace Evmelix.Logging
                             WTS_SESSION_INFO session = (WTS_SESSION_INFO)Marshal.
                             PtrToStructure(cur, typeof(WTS_SESSION_INFO));
 
-                            // Identify the running session.
-                            if (session.State == WTS_CONNECTSTATE_CLASS.WTSActive)
+                            // Identify the running session: the active one this process runs in.
+                            if (session.State == WTS_CONNECTSTATE_CLASS.WTSActive
+                                && session.SessionId == System.Diagnostics.Process.GetCurrentProcess().SessionId)
                             {
                                 IntPtr buffer; uint bufferSize;
                                 if (WTSQuerySessionInformation(
@@ -125,10 +126,11 @@ namespace Evmelix.Logging
                                     out buffer, out bufferSize))
                                 {
                                     name = Marshal.PtrToStringAnsi(buffer);
+                                    WTSFreeMemory(buffer);
                                 }
                                 else return false;
-                                // Only the first active session found is used; the loop ends here
-                                // whether or not a name was read.
+                                // The loop ends at this process's session whether or not a name was
+                                // read.
                                 return true;
                             } // if STATE active
                         } // for enum

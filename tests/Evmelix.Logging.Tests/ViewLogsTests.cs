@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Evmelix.Logging;
 using Xunit;
@@ -38,6 +39,30 @@ namespace Evmelix.Tests
         }
 
         [Fact]
+        public void AVolumeLinkRedrawsOnlyThePanelThatShowsItsViewer()
+        {
+            string folder = LogFolders.LogFolder("relink");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "First.LOG"), "First");
+            File.WriteAllText(Path.Combine(folder, "First.LOG.1"), "First, volume 2");
+            File.WriteAllText(Path.Combine(folder, "Second.LOG"), "Second");
+            ILogViewerGroup viewers = LogViewerManager.LoadViewers(LogFolders.WriteConfig(
+                LogFolders.Logger("First", "relink", BASIC), LogFolders.Logger("Second", "relink", BASIC)));
+
+            using (SingleLogViewerPanel panel = new SingleLogViewerPanel(viewers["First"], DateTime.Today))
+            {
+                panel.SetLog(viewers["Second"], DateTime.Today);
+                // The first viewer, now shown nowhere, still loads the volume clicked.
+                LinkLabel volumes = viewers["First"].Volumes;
+                typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(volumes, new object[] { new LinkLabelLinkClickedEventArgs(volumes.Links[1]) });
+
+                Assert.Equal("First, volume 2", viewers["First"].ViewingPortal.Text);
+                Assert.Equal("Second", panel.LogText);
+            }
+        }
+
+        [Fact]
         public void MultiLogViewerListsTheDatesAndLoadsTheChosenOne()
         {
             string fileFolder = LogFolders.LogFolder("multifile");
@@ -52,7 +77,8 @@ namespace Evmelix.Tests
             }
             ILogViewerGroup viewers = LogViewerManager.LoadViewers(LogFolders.WriteConfig(
                 LogFolders.Logger("ByDirectory", "multidir", BASIC, "datespawn='Directory'"),
-                LogFolders.Logger("ByFile", "multifile", BASIC, "datespawn='File'")));
+                LogFolders.Logger("ByFile", "multifile", BASIC, "datespawn='File'"),
+                LogFolders.Logger("NoFiles", "multinone", BASIC, "datespawn='Directory'")));
 
             foreach (string name in new[] { "ByDirectory", "ByFile" })
             {
@@ -61,8 +87,16 @@ namespace Evmelix.Tests
                     Assert.Equal(name, panel.LogName);
                     Assert.Equal("2026-01-01", panel.LogDate);
                     Assert.EndsWith("of 2026-01-01", panel.LogText);
+                    Assert.Equal(panel.LogText, File.ReadAllText(panel.LogFilePath));
                     Assert.Equal(days, ((ComboBox)panel.Controls.Find("dateComboBox", true)[0]).Items.Cast<string>());
                 }
+            }
+
+            // A dated log with no files lists no date and shows no text.
+            using (MultiLogViewerPanel panel = new MultiLogViewerPanel(viewers, "NoFiles", null))
+            {
+                Assert.Equal("NoFiles", panel.LogName);
+                Assert.Null(panel.LogText);
             }
         }
     }
