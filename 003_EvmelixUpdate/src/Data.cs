@@ -163,9 +163,9 @@ namespace Evmelix.Update
             StringBuilder stringBuilder = new StringBuilder();
             List<ScriptItem> scripts = new List<ScriptItem>();
 
-            // Bytes are produced with ASCII encoding, so any non-ASCII character in the script
-            // reaches the batches as '?'.
-            using (StreamReader streamReader = new StreamReader(new MemoryStream(Encoding.ASCII.GetBytes(scriptItem.Script))))
+            // The script goes through UTF-8, which keeps every character, so Unicode literals and
+            // names reach the batches unchanged.
+            using (StreamReader streamReader = new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(scriptItem.Script))))
             {
                 StringBuilder stringDebugging = new StringBuilder();
                 string batchDescription = "";

@@ -16,8 +16,14 @@ namespace Evmelix.Update
             // This form opens its own connection and closes it after reading.
             SQL connMaintenance = new SQL(SQL.Database.Previous, "");
             connMaintenance.CreateConnection();
-            RetrieveDetails(connMaintenance);
-            connMaintenance.CloseConnection();
+            try
+            {
+                RetrieveDetails(connMaintenance);
+            }
+            finally
+            {
+                connMaintenance.CloseConnection();
+            }
         }
 
         public DatabaseVersion(SQL conn)

@@ -617,11 +617,17 @@ namespace Evmelix.Update
             foreach (Process p in Process.GetProcesses())
             {
                 // The name test runs first, so MainModule is only read for processes whose name
-                // already matches. Reading MainModule can throw for processes this one cannot
-                // inspect.
-                if (p.ProcessName.ToLower() == processname && p.MainModule.FileName.ToLower() == processpath)
+                // already matches. A process this one cannot inspect (elevated, another user's,
+                // other bitness) is skipped.
+                try
                 {
-                    return p;
+                    if (p.ProcessName.ToLower() == processname && p.MainModule.FileName.ToLower() == processpath)
+                    {
+                        return p;
+                    }
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
                 }
             }
             return null;
@@ -670,7 +676,8 @@ namespace Evmelix.Update
         {
             bool isValid = false;
 
-            if (Path.GetDirectoryName(path).IndexOfAny(Path.GetInvalidPathChars()) < 0)
+            // A root such as C:\ has no directory name, which counts as no invalid characters.
+            if ((Path.GetDirectoryName(path) ?? "").IndexOfAny(Path.GetInvalidPathChars()) < 0)
             {
                 if (Path.GetFileName(path).IndexOfAny(Path.GetInvalidFileNameChars()) < 0)
                 {
@@ -687,10 +694,17 @@ namespace Evmelix.Update
                         {
                             DirectoryInfo DI = new DirectoryInfo(drive);
                             // A drive counts as writable when its attribute text does not contain
-                            // "ReadOnly".
-                            if (DI.Attributes.ToString().IndexOf("ReadOnly") < 0)
+                            // "ReadOnly"; one with no media, whose attributes cannot be read, is
+                            // left out.
+                            try
                             {
-                                writeableVolumes.Add(drive.ToLower());  // get only writeable volumes
+                                if (DI.Attributes.ToString().IndexOf("ReadOnly") < 0)
+                                {
+                                    writeableVolumes.Add(drive.ToLower());  // get only writeable volumes
+                                }
+                            }
+                            catch (IOException)
+                            {
                             }
                         }
                         // Entries from GetLogicalDrives look like "C:\", so the path's root is
@@ -723,24 +737,29 @@ namespace Evmelix.Update
         }
         #endregion
         #region Tracing
+        // None of the three is inlined, so the frames counted below stay as written.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void Trace(string msg)
         {
             _Trace(msg);
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void Trace()
         {
             _Trace("");
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void _Trace(string msg)
         {
-            StackFrame frame = new StackFrame(1);
+            // Frame 1 is the public Trace overload, so frame 2 is the method that called it.
+            StackFrame frame = new StackFrame(2);
             MethodBase method = frame.GetMethod();
             Type type = method.DeclaringType;
             string name = method.Name;
 
-            System.Diagnostics.Trace.TraceInformation(string.Format("{0}.{1}{2}", type, name, (string.IsNullOrEmpty(msg) ? "" : ": " + msg.Replace("{","{{").Replace("}","}}"))));
+            System.Diagnostics.Trace.TraceInformation(string.Format("{0}.{1}{2}", type, name, (string.IsNullOrEmpty(msg) ? "" : ": " + msg)));
         }
         #endregion
 

@@ -86,8 +86,8 @@ namespace Evmelix.Update
         }
 
         /// <summary>
-        /// The stored product is upper-cased. A product that is not named keeps threshold 0,
-        /// meaning no reset request for it.
+        /// The product is upper-cased before it is compared, so "md" asks for MD. A product that is
+        /// not named keeps threshold 0, meaning no reset request for it.
         /// </summary>
         public ProgressSchema(bool silent, UpdateSchema updateSchema, string resetWhatsNewProduct)
             : this(silent)
@@ -98,12 +98,12 @@ namespace Evmelix.Update
             {
                 _resetWhatsNewProduct = resetWhatsNewProduct.ToUpper();
             
-                if (resetWhatsNewProduct == "MD" || resetWhatsNewProduct == "BOTH")
+                if (_resetWhatsNewProduct == "MD" || _resetWhatsNewProduct == "BOTH")
                 {
                     _resetWhatsNewSchemaMD = int.MaxValue;
                 }
 
-                if (resetWhatsNewProduct == "PS" || resetWhatsNewProduct == "BOTH")
+                if (_resetWhatsNewProduct == "PS" || _resetWhatsNewProduct == "BOTH")
                 {
                     _resetWhatsNewSchemaPS = int.MaxValue;
                 }
@@ -890,11 +890,15 @@ namespace Evmelix.Update
                 }
                 catch (Exception ex)
                 {
-                    // If the commit or the collation change fails, only the FINISH scripts run
-                    // before the error is rethrown. Constraints dropped by the committed DROP step
-                    // are not recreated here.
+                    // If the commit or the collation change fails, the constraints dropped by the
+                    // committed DROP step are recreated under the unchanged collation and FINISH
+                    // runs, in a fresh transaction, before the error is rethrown.
+                    conn.BeginTransaction();
+                    collateScripts.TryGetValue("RESET CONSTRAINTS", out _scripts);
+                    this.ExecuteScripts(conn, _scripts, 0, progressTitle);
                     collateScripts.TryGetValue("FINISH", out _scripts);
                     this.ExecuteScripts(conn, _scripts, 0, progressTitle);
+                    conn.CommitTransaction();
 
                     throw ex;
                 }
@@ -938,14 +942,19 @@ namespace Evmelix.Update
                 }
                 catch (Exception ex)
                 {
-                    // On failure here the database collation is reset and FINISH runs. RESET
-                    // CONSTRAINTS does not run on this path.
+                    // On failure here the tables' changes are rolled back, the database collation
+                    // is reset, and the constraints are recreated under it before FINISH runs, as
+                    // when altering the tables fails.
                     conn.RollbackTransaction();
                     conn.SetMultiUserMode();
                     collateScripts.TryGetValue("RESET DATABASE", out _scripts);
                     this.ExecuteScripts(conn, _scripts, 0, progressTitle);
+                    conn.BeginTransaction();
+                    collateScripts.TryGetValue("RESET CONSTRAINTS", out _scripts);
+                    this.ExecuteScripts(conn, _scripts, 0, progressTitle);
                     collateScripts.TryGetValue("FINISH", out _scripts);
                     this.ExecuteScripts(conn, _scripts, 0, progressTitle);
+                    conn.CommitTransaction();
 
                     throw ex;
                 }
@@ -1127,9 +1136,10 @@ namespace Evmelix.Update
             Regex rx;
             // An object counts as recognised if the schema file contains a CREATE for it in any of
             // five forms: name, schema.name, [name], schema.[name] or [schema].[name]. The match
-            // ignores case.
-            string regexScripts = @"\bCREATE([\s]*){0}([\s]*){1}\b";
-            string regexScriptsWithSchema = @"\bCREATE([\s]*){0}([\s]*){1}([\s]*).([\s]*){2}\b";
+            // ignores case. Names are escaped, so $ or ( in a name matches itself, and a name ends
+            // where no word character follows, also after such a character.
+            string regexScripts = @"\bCREATE([\s]*){0}([\s]*){1}(?!\w)";
+            string regexScriptsWithSchema = @"\bCREATE([\s]*){0}([\s]*){1}([\s]*).([\s]*){2}(?!\w)";
             string regexScriptsWithParen = @"\bCREATE([\s]*){0}([\s]*)[\[]{1}[\]]";
             string regexScriptsWithSchemaParen = @"\bCREATE([\s]*){0}([\s]*){1}([\s]*).([\s]*)[\[]{2}[\]]";
             string regexScriptsParenWithSchemaParen = @"\bCREATE([\s]*){0}([\s]*)[\[]{1}[\]]([\s]*).([\s]*)[\[]{2}[\]]";
@@ -1161,19 +1171,19 @@ namespace Evmelix.Update
                         break;
                 }
 
-                rx = new Regex(String.Format(regexScripts, objType, _row["name"].ToString()), RegexOptions.IgnoreCase);
+                rx = new Regex(String.Format(regexScripts, objType, Regex.Escape(_row["name"].ToString())), RegexOptions.IgnoreCase);
                 if (!rx.IsMatch(schemaText))
                 {
-                    rx = new Regex(String.Format(regexScriptsWithSchema, objType, _row["schema"].ToString(), _row["name"].ToString()), RegexOptions.IgnoreCase);
+                    rx = new Regex(String.Format(regexScriptsWithSchema, objType, Regex.Escape(_row["schema"].ToString()), Regex.Escape(_row["name"].ToString())), RegexOptions.IgnoreCase);
                     if (!rx.IsMatch(schemaText))
                     {
-                        rx = new Regex(String.Format(regexScriptsWithParen, objType, _row["name"].ToString()), RegexOptions.IgnoreCase);
+                        rx = new Regex(String.Format(regexScriptsWithParen, objType, Regex.Escape(_row["name"].ToString())), RegexOptions.IgnoreCase);
                         if (!rx.IsMatch(schemaText))
                         {
-                            rx = new Regex(String.Format(regexScriptsWithSchemaParen, objType, _row["schema"].ToString(), _row["name"].ToString()), RegexOptions.IgnoreCase);
+                            rx = new Regex(String.Format(regexScriptsWithSchemaParen, objType, Regex.Escape(_row["schema"].ToString()), Regex.Escape(_row["name"].ToString())), RegexOptions.IgnoreCase);
                             if (!rx.IsMatch(schemaText))
                             {
-                                rx = new Regex(String.Format(regexScriptsParenWithSchemaParen, objType, _row["schema"].ToString(), _row["name"].ToString()), RegexOptions.IgnoreCase);
+                                rx = new Regex(String.Format(regexScriptsParenWithSchemaParen, objType, Regex.Escape(_row["schema"].ToString()), Regex.Escape(_row["name"].ToString())), RegexOptions.IgnoreCase);
                                 if (!rx.IsMatch(schemaText))
                                 {
                                     spare.ImportRow(_row);

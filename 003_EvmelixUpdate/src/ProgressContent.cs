@@ -373,7 +373,7 @@ namespace Evmelix.Update
                     // transaction. The bulk copy must therefore use the same connection and be
                     // given that transaction; SqlBulkCopy refuses a connection with a pending
                     // transaction otherwise.
-                    SqlBulkCopy bulkCopy = new SqlBulkCopy(conn.connection, SqlBulkCopyOptions.Default, conn.GetCurrentTransaction());
+                    using SqlBulkCopy bulkCopy = new SqlBulkCopy(conn.connection, SqlBulkCopyOptions.Default, conn.GetCurrentTransaction());
                     bulkCopy.DestinationTableName = "#tmpPC";
                     // Mappings are by name, so the parsed DataTable must have columns named PCode,
                     // Locality, State and Comments.

@@ -69,8 +69,9 @@ namespace Evmelix.Update
 
 				UpdateCurrentTask("Preparing update...");
 				List<Configuration> servers = Data.GetConfigurations(_server, _clinicalDatabase, _dmsDatabase);
+				// The form belongs to the UI thread, so it is minimised there.
 				if (_minimised)
-					WindowState = FormWindowState.Minimized;
+					this.Invoke(new delegateVoid(delegate { WindowState = FormWindowState.Minimized; }));
 
 				foreach (Configuration config in servers)
 				{
@@ -128,18 +129,23 @@ namespace Evmelix.Update
 					try
 					{
 						// A scalar result above zero marks the run as failed. An exception is
-						// logged and the loop moves on, so the remaining databases are still
-						// migrated.
+						// logged and marks it failed too, and the loop moves on, so the remaining
+						// databases are still migrated.
 						isError |= Convert.ToInt32(sqlDms.ExecuteScalar(@"exec usp_DMS_MigrateSubfolders")) > 0;
 					}
 					catch (Exception ex)
 					{
+						isError = true;
 						Func.LogWriteRaw(Func.LogGetErrorText(@"Failed processing " + db.Server + "." + db.DmsDatabase, ex), LogName);
 					}
 					// Zeroing the count gives this database its full share of progress, even if
-					// the last poll came before the procedure finished.
-					_serverCounts[db] = 0;
-					_currentServer = null;
+					// the last poll came before the procedure finished. The lock keeps a late
+					// poll from writing over it.
+					lock (_serverCounts)
+					{
+						_serverCounts[db] = 0;
+						_currentServer = null;
+					}
 
 					FreeupConnectionResources(sqlDms);
 					sqlDms.CloseConnection();
@@ -198,15 +204,22 @@ namespace Evmelix.Update
 			SQL sql = null;
 			try
 			{
-				if (_currentServer != null)
+				Configuration current = _currentServer;
+				if (current != null)
 				{
 					sql = new SQL(SQL.Database.Previous, LogName);
 					sql.CreateConnection();
 
 					int count = Convert.ToInt32(sql.ExecuteScalar(_sqlUspDmsMigrateSubfoldersCount));
 
-					_serverCounts[_currentServer] = count;
-					List<int> counts = new List<int>(_serverCounts.Values);
+					// Stored only while that database is still being migrated.
+					List<int> counts;
+					lock (_serverCounts)
+					{
+						if (_currentServer == current)
+							_serverCounts[current] = count;
+						counts = new List<int>(_serverCounts.Values);
+					}
 
 					int remainingCount = 0;
 					counts.ForEach(delegate(int x) { remainingCount += x; });

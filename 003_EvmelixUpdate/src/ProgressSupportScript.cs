@@ -297,7 +297,9 @@ namespace Evmelix.Update
 				ConnectionOutputToLog();
 				Func.LogWriteRaw("", LogName);
 
-				UpdateCurrentTask(@"Support Script application successful.");
+				// After a failure the error stays shown.
+				if (m_result == 0)
+					UpdateCurrentTask(@"Support Script application successful.");
 
 				config = null;
 			}

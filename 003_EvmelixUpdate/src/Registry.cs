@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -193,7 +194,8 @@ namespace Evmelix.Update
             {
                 try
                 {
-                    _hcninstmngrPath = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Health Communication Network\EVMELIXInstMngr\").GetValue("Path", "").ToString();
+                    using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Health Communication Network\EVMELIXInstMngr\"))
+                        _hcninstmngrPath = key.GetValue("Path", "").ToString();
                 }
                 catch
                 {
@@ -292,10 +294,10 @@ namespace Evmelix.Update
             {
                 if (_installPath == null)
                 {
-                    // Cached once non-null; the default path applies only when the key exists
-                    // without InstallDir, and a missing key leaves the cache null so the read
-                    // repeats.
-                    _installPath = Registry.GetRegistryString(Registry.KeyEvmelix, "InstallDir", @"C:\Program Files\Health Communication Network", true);
+                    // Cached once read; the default path applies both when the key exists without
+                    // InstallDir and when the key is missing.
+                    const string defaultInstallPath = @"C:\Program Files\Health Communication Network";
+                    _installPath = Registry.GetRegistryString(Registry.KeyEvmelix, "InstallDir", defaultInstallPath, true) ?? defaultInstallPath;
                 }
                 return _installPath;
             }
@@ -393,18 +395,18 @@ namespace Evmelix.Update
             // - margins are defaulted to 75 0 15 in Windows XP
             using (RegistryKey regkeyPageSetup = Registry.OpenSubKey(@"Software\Microsoft\Internet Explorer\PageSetup", false))
             {
-                // Returns null when the page setup key is absent. Margins are parsed with the
-                // current culture, and text that is not a number throws.
+                // Returns null when the page setup key is absent. Margins are stored with a dot
+                // whatever the user's culture, and text that is not a number throws.
                 if (regkeyPageSetup != null)
                 {
                     ieSettings = new IePageSettings()
                     {
                         Footer = Registry.GetRegistryString(regkeyPageSetup, "footer", ""),
                         Header = Registry.GetRegistryString(regkeyPageSetup, "header", ""),
-                        MarginBottom = Convert.ToDouble(Registry.GetRegistryString(regkeyPageSetup, "margin_bottom", "0")),
-                        MarginTop = Convert.ToDouble(Registry.GetRegistryString(regkeyPageSetup, "margin_top", "0")),
-                        MarginLeft = Convert.ToDouble(Registry.GetRegistryString(regkeyPageSetup, "margin_left", "0")),
-                        MarginRight = Convert.ToDouble(Registry.GetRegistryString(regkeyPageSetup, "margin_right", "0")),
+                        MarginBottom = Convert.ToDouble(Registry.GetRegistryString(regkeyPageSetup, "margin_bottom", "0"), CultureInfo.InvariantCulture),
+                        MarginTop = Convert.ToDouble(Registry.GetRegistryString(regkeyPageSetup, "margin_top", "0"), CultureInfo.InvariantCulture),
+                        MarginLeft = Convert.ToDouble(Registry.GetRegistryString(regkeyPageSetup, "margin_left", "0"), CultureInfo.InvariantCulture),
+                        MarginRight = Convert.ToDouble(Registry.GetRegistryString(regkeyPageSetup, "margin_right", "0"), CultureInfo.InvariantCulture),
                     };
 
                     // Get Print Shrink To Fit setting
@@ -443,10 +445,10 @@ namespace Evmelix.Update
                     {
                         regKey.SetValue("footer", settings.Footer);
                         regKey.SetValue("header", settings.Header);
-                        regKey.SetValue("margin_bottom", settings.MarginBottom);
-                        regKey.SetValue("margin_top", settings.MarginTop);
-                        regKey.SetValue("margin_left", settings.MarginLeft);
-                        regKey.SetValue("margin_right", settings.MarginRight);
+                        regKey.SetValue("margin_bottom", settings.MarginBottom.ToString(CultureInfo.InvariantCulture));
+                        regKey.SetValue("margin_top", settings.MarginTop.ToString(CultureInfo.InvariantCulture));
+                        regKey.SetValue("margin_left", settings.MarginLeft.ToString(CultureInfo.InvariantCulture));
+                        regKey.SetValue("margin_right", settings.MarginRight.ToString(CultureInfo.InvariantCulture));
 
                         regKey.Flush();
 
@@ -456,7 +458,7 @@ namespace Evmelix.Update
                             {
                                 // Writes the factor GetIePageSettings compares against, or 0 so
                                 // that shrink to fit reads back as off.
-                                regkeyZoom.SetValue("ZoomFactor", settings.ShrinkToFit ? Registry.IeZoomShrinkToFit : 0);
+                                regkeyZoom.SetValue("ZoomFactor", settings.ShrinkToFit ? Registry.IeZoomShrinkToFit : 0, RegistryValueKind.DWord);
 
                                 regkeyZoom.Flush();
                             }

@@ -153,7 +153,8 @@ namespace Evmelix.Update
                         builder.DataSource = server;
                         builder.InitialCatalog = database;
                         builder.UserID = "sa";
-                        builder.Password = "<sa-password>";
+                        // The administrator password is a setting of the program's config file.
+                        builder.Password = System.Configuration.ConfigurationManager.AppSettings["SaPassword"];
                         // With pooling off, Close ends the server session and every Open gets a
                         // new SPID, which GetSqlSPID then records.
                         builder.Pooling = false; // PTS 48166
@@ -479,7 +480,8 @@ namespace Evmelix.Update
                 SqlConnectionStringBuilder builder = 
                     new SqlConnectionStringBuilder(ConnectionString) { InitialCatalog = "master", ConnectTimeout = 60 };
                 string cs = builder.ToString();
-                SqlConnection connection = new SqlConnection(cs);
+                // Disposed on leaving the try, so a failed query closes the master connection too.
+                using SqlConnection connection = new SqlConnection(cs);
                 connection.Open();
 
                 // Test whether the application has exclusive use of the database.
@@ -527,7 +529,8 @@ namespace Evmelix.Update
                 SqlConnectionStringBuilder builder = 
                     new SqlConnectionStringBuilder(ConnectionString) { InitialCatalog = "master", ConnectTimeout = 60 };
                 string cs = builder.ToString();
-                SqlConnection connection = new SqlConnection(cs);
+                // Disposed on leaving the try, so a failed query closes the master connection too.
+                using SqlConnection connection = new SqlConnection(cs);
                 connection.Open();
 
                 // Test whether the connection still exists on the given database.
@@ -735,10 +738,10 @@ namespace Evmelix.Update
 
                     // ServerVersion requires an open connection. Below 9.0 the DBCC SHOWCONTIG and
                     // DBREINDEX script is used; later versions use sys.dm_db_index_physical_stats
-                    // and ALTER INDEX. Both scripts act on DB_NAME(), the connection's current
-                    // database. An index is rebuilt at 30% fragmentation or more with over 1000
-                    // pages, reorganised from 15 to 29% with over 1000 pages, and otherwise only
-                    // has its statistics updated. For example, 40% on 2000 pages rebuilds, while
+                    // and ALTER INDEX. Both scripts act on the database given, through the
+                    // @database parameter. An index is rebuilt at 30% fragmentation or more with
+                    // over 1000 pages, reorganised from 15 to 29% with over 1000 pages, and
+                    // otherwise only has its statistics updated. For example, 40% on 2000 pages rebuilds, while
                     // 20% on 500 pages only updates statistics.
                     if (new Version(connection.ServerVersion) < new Version("9.0.0.0"))
                     {
@@ -759,13 +762,13 @@ namespace Evmelix.Update
                         @dbid as INT,
                         @msg as VARCHAR(255);
 
-                        SET @db_name = DB_NAME();
+                        SET @db_name = @database;
                         PRINT '** Start rebuilding indexes for SQL 2000 database ' + @db_name;
 
                         SET @fillfactor = '100';
 
                         -- Obtain the ID for the database to process, as function fails within dm_db_index_physical_stats
-                        SET @dbid = DB_ID(DB_NAME());
+                        SET @dbid = DB_ID(@db_name);
 
                         --------------------------------------------------------------------------------------------------------------------------------------
                         --inserting the Fragmentation details
@@ -896,13 +899,13 @@ namespace Evmelix.Update
                         @dbid as INT,
                         @msg as VARCHAR(255);
 
-                        SET @db_name = DB_NAME();
+                        SET @db_name = @database;
                         PRINT '** Start rebuilding indexes for database ' + @db_name;
 
                         SET @fillfactor = '100';
 
                         -- Obtain the ID for the database to process, as function fails within dm_db_index_physical_stats
-                        SET @dbid = DB_ID(DB_NAME());
+                        SET @dbid = DB_ID(@db_name);
 
                         --------------------------------------------------------------------------------------------------------------------------------------
                         -- Retrieve details for determining Fragmentation
@@ -990,7 +993,7 @@ namespace Evmelix.Update
 		                        --------------------------------------------------------------------------------------------------------------------------------------
 		                        -- Update the statistics for table if the first three conditions are false
 		                        --------------------------------------------------------------------------------------------------------------------------------------
-								IF @tab_name_done <> @tab_name BEGIN
+								IF ISNULL(@tab_name_done, '') <> @tab_name BEGIN
 									SET @tab_name_done = @tab_name;
 		                            PRINT 'Update Table Statistics ' + @tab_name;
 		                            EXEC ('USE [' + @db_name + '];    UPDATE STATISTICS [' + @schema_name + '].[' + @tab_name + ']');
@@ -1003,9 +1006,8 @@ namespace Evmelix.Update
                         PRINT '** Finish rebuilding indexes for database ' + @db_name;";
                     }
 
-                    sql = string.Format(sql, database);
-
                     SqlCommand comm = new SqlCommand(sql);
+                    comm.Parameters.AddWithValue("@database", database);
                     // No timeout is set, so a full rebuild may run for as long as it needs. Unlike
                     // the ALTER DATABASE calls, this command is not retried.
                     comm.CommandTimeout = 0;
@@ -1050,7 +1052,8 @@ namespace Evmelix.Update
                 SqlConnectionStringBuilder builder = 
                     new SqlConnectionStringBuilder(ConnectionString) { InitialCatalog = "master", ConnectTimeout = 60 };
                 string cs = builder.ToString();
-                SqlConnection connection = new SqlConnection(cs);
+                // Disposed on leaving the try, so a failed query closes the master connection too.
+                using SqlConnection connection = new SqlConnection(cs);
                 connection.Open();
 
                 string sql = @"SELECT   CASE WHEN DATABASEPROPERTYEX('{0}','collation') = '{1}'
@@ -1149,7 +1152,8 @@ namespace Evmelix.Update
         /// </summary>
         public void ShrinkDatabase(string db)
         {
-            string sql = string.Format("DBCC SHRINKDATABASE ({0}), 1", db);
+            // The target percent goes inside the parentheses, and the name is a bracketed identifier.
+            string sql = string.Format("DBCC SHRINKDATABASE ([{0}], 1)", SqlEscapeIdentifier(db));
 
             SqlCommand cmd = new SqlCommand(sql);
             // ExecuteNonQuery(IDbCommand) keeps the caller's timeout, so this one-hour override
@@ -1603,9 +1607,11 @@ namespace Evmelix.Update
         /// <param name="option">The option name e.g. drug database type</param>
         public Boolean SetDbOption(string section, string option, string value, Int32 userId)
         {
-            string sql = @"if exists (select 1 from cm_option where section_name = '{0}' and option_name = '{1}')
+            // resource_id IS NULL keeps to the practice-wide row that GetDbOption reads, leaving
+            // the per-user rows of SetUserOption alone.
+            string sql = @"if exists (select 1 from cm_option where section_name = '{0}' and option_name = '{1}' and resource_id is null)
                                 update cm_option set option_value = '{2}', stamp_action_code = 'U'
-                                where section_name = '{0}' and option_name = '{1}'
+                                where section_name = '{0}' and option_name = '{1}' and resource_id is null
                             else
                                 insert into cm_option (section_name, option_name, option_value, stamp_user_id)
                                 values ('{0}', '{1}', '{2}', {3})";
@@ -1763,10 +1769,10 @@ namespace Evmelix.Update
                     conn.Close();
                     conn.Dispose();
                 }
+                // Runs once the driver connection is closed, whether or not the query succeeded.
+                SetCodePageFlag(azDexPath, currentCodePage);
+                SetFileInfoFlag(azDexPath, currentFileInfo);
             }
-            // Runs only after the finally block has closed and disposed the driver connection.
-            SetCodePageFlag(azDexPath, currentCodePage);
-            SetFileInfoFlag(azDexPath, currentFileInfo);
 
             return dt;
         }
@@ -2084,10 +2090,10 @@ namespace Evmelix.Update
                     conn.Close();
                     conn.Dispose();
                 }
+                // Runs once the driver connection is closed, whether or not the query succeeded.
+                SetCodePageFlag(dbfPath, currentCodePage);
+                SetFileInfoFlag(dbfPath, currentFileInfo);
             }
-            // Runs only after the finally block has closed and disposed the driver connection.
-            SetCodePageFlag(dbfPath, currentCodePage);
-            SetFileInfoFlag(dbfPath, currentFileInfo);
 
             return dt;
         }
@@ -2197,7 +2203,8 @@ namespace Evmelix.Update
             }
             else
             {
-                return value.ToString();
+                // A dot whatever the user's culture, as SQL reads it.
+                return value.ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
         }
 
@@ -2236,7 +2243,7 @@ namespace Evmelix.Update
             }
             else
             {
-                return value.ToString();
+                return value.ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
         }
 

@@ -16,9 +16,10 @@ namespace Evmelix.Update
         /// </summary>
         private static readonly string _evmelixKey = Registry.KeyEvmelix.TrimEnd('\\');
         /// <summary>
-        /// WriteLog replaces this value with SAPASSWORD before anything is logged.
+        /// The setting SQLBase connects with. WriteLog replaces this value with SAPASSWORD before
+        /// anything is logged.
         /// </summary>
-        private const string _saPassword = "<sa-password>";
+        private static readonly string _saPassword = System.Configuration.ConfigurationManager.AppSettings["SaPassword"];
         //Evmelix.DataReplication.Manager.exe [HCNDB] [SERVER] [USER] [PWD] [CONFIG] [PREPTYPE]
         private const string parameterList = "/UPGRADE /HCNDB=\"{0}\" /SERVER=\"{1}\" /USER=sa /PWD=\"{2}\" /CONFIG={3} /PREPTYPE={4}";
         #endregion CONSTANTS
@@ -35,7 +36,7 @@ namespace Evmelix.Update
             bool returnVal = false;
             // The configuration id becomes a subkey name, so config "7" reads
             // Configurations\7 under Registry.KeyEvmelix.
-            RegistryKey reg =
+            using RegistryKey reg =
                 ReadRegistryKey(string.Format(@"{0}\Configurations\{1}", _evmelixKey, config));
             if (reg != null)
             {
@@ -76,7 +77,7 @@ namespace Evmelix.Update
         internal static bool PostUpgrade(string config, string logName)
         {
             bool returnVal = false;
-            RegistryKey reg =
+            using RegistryKey reg =
                 ReadRegistryKey(string.Format(@"{0}\Configurations\{1}", _evmelixKey, config));
             if (reg != null)
             {
@@ -117,7 +118,7 @@ namespace Evmelix.Update
             string machineName = Environment.MachineName;
             // The tool path comes from the top key's InstallDir, not from the configuration
             // subkey.
-            RegistryKey reg = ReadRegistryKey(_evmelixKey);
+            using RegistryKey reg = ReadRegistryKey(_evmelixKey);
 
             if (reg != null)
             {
@@ -228,7 +229,8 @@ namespace Evmelix.Update
             RegistryKey reg;
             try
             {
-                // The key is opened writable.
+                // Registry is this program's class: true opens the key in the local machine's
+                // hive, read-only.
                 reg = Registry.OpenSubKey(key, true);
             }
             catch (Exception ex)
@@ -256,12 +258,13 @@ namespace Evmelix.Update
         /// <returns>TRUE if local</returns>
         private static bool InstanceIsLocal(string sqlInstanceName)
         {
-            // Upper-casing makes the match case-insensitive. StartsWith also accepts named
-            // instances, so "SRV01\SQLEXPRESS" matches machine SRV01.
-            sqlInstanceName = sqlInstanceName.ToUpper().Trim();
-            return sqlInstanceName.StartsWith(Environment.MachineName.ToUpper()) ||
-                sqlInstanceName.StartsWith(@"(LOCAL)") ||
-                sqlInstanceName.StartsWith(@"LOCALHOST");
+            // Upper-casing makes the match case-insensitive. Only the machine part before a
+            // backslash is compared, so "SRV01\SQLEXPRESS" matches machine SRV01 but "SRV01"
+            // does not match machine SRV.
+            sqlInstanceName = sqlInstanceName.ToUpper().Trim().Split('\\')[0];
+            return sqlInstanceName == Environment.MachineName.ToUpper() ||
+                sqlInstanceName == @"(LOCAL)" ||
+                sqlInstanceName == @"LOCALHOST";
 
         }
         

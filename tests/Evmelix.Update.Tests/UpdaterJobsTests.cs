@@ -49,6 +49,11 @@ namespace Evmelix.Tests
             {
                 Updater.RemoveSetting(Settings.KeyEvmelix);
             }
+
+            // Without the key the archives are looked for under the default install folder.
+            Tuple<int, string> unset = Updater.Run("EvmelixContentUpdate", "/CONTENT", "/SILENT");
+            Assert.Equal(0, unset.Item1);
+            Assert.Contains(@"Path:              C:\Program Files\Health Communication Network", unset.Item2);
         }
 
         [Fact]
@@ -73,6 +78,8 @@ namespace Evmelix.Tests
             Assert.Contains("Executing Support Script 2 \"Reset browser page setup\"", log);
             Assert.Contains("Processing event: ResetIePageSettings", log);
             Assert.Contains("Browser page setup reset to no margins, header or footer, shrink to fit", log);
+            // The zoom factor is a DWORD, as the browser reads it.
+            Assert.Contains("type=\"int\">100000</value>", File.ReadAllText(Path.Combine(Updater.Home, ".mono", "registry", "CurrentUser", "software", "microsoft", "internet explorer", "zoom", "values.xml")));
         }
 
         [Fact]

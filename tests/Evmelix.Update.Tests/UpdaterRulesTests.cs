@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Evmelix.CSVFile;
@@ -34,10 +36,10 @@ namespace Evmelix.Tests
         public void PrepareScriptSplitsAtGoAndNamesEachBatch()
         {
             string script = string.Join("\n", "PRINT 'Adding tables'", "CREATE TABLE a (x INT)", "  go  ", "GO",
-                "CREATE TABLE b (y INT)", "GO", "SELECT 1");
+                "CREATE TABLE b (y INT)", "GO", "SELECT N'Café Ω'");
             ScriptItem[] batches = Data.PrepareScript(new ScriptItem(3, "Tables.sql", "", script, "Schema.zip", 1, 2, "tag"), "Updating");
 
-            Assert.Equal(new[] { "CREATE TABLE a (x INT)", "CREATE TABLE b (y INT)", "SELECT 1" }, batches.Select(b => b.Script.Trim()));
+            Assert.Equal(new[] { "CREATE TABLE a (x INT)", "CREATE TABLE b (y INT)", "SELECT N'Café Ω'" }, batches.Select(b => b.Script.Trim()));
             Assert.Equal(new[] { "Updating" + Environment.NewLine + "Adding tables...", "Updating" + Environment.NewLine + "Part 2...", "Updating" + Environment.NewLine + "Part 3..." },
                 batches.Select(b => b.ProgressMessage));
             Assert.All(batches, b => Assert.Equal(new object[] { 3, "Tables", 1, 2, "tag" }, new object[] { b.Id, b.Name, b.SchemaMin, b.SchemaMax, b.Tag }));
@@ -116,6 +118,16 @@ namespace Evmelix.Tests
             Assert.Equal("0x4142", SQLBase.ToSqlString("AB", "byte[]", false));
             Assert.Equal("1", SQLBase.ToSqlString("true", "bool", false));
             Assert.Equal("NULL", SQLBase.ToSqlString("not a number", "decimal", true));
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("INSERT INTO t(a,b) VALUES(1.5,2.25)", "INSERT INTO t(a,b) VALUES(" + SQLBase.ToSqlString(1.5m, "decimal", false) + "," + SQLBase.ToSqlString(2.25f, "float", false) + ")");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             DbfToSqlScriptBuilder builder = new DbfToSqlScriptBuilder("cm_drug");
             Assert.Null(builder.ToString());
@@ -137,6 +149,31 @@ namespace Evmelix.Tests
             Assert.Equal(new object[] { "Plain", "two\nlines" }, table.Rows[1].ItemArray);
             Assert.Equal(new object[] { "Short", DBNull.Value }, table.Rows[2].ItemArray);
             Assert.Equal(3, table.Rows.Count);
+
+            File.WriteAllText(file, "Name,Note");
+            Assert.Equal(0, new EvmelixCSVFileReader(file, ',', '"', 0, true).ParseAllRows().Rows.Count);
+            File.WriteAllText(file, "Name,Name\nSmith,J");
+            Assert.Throws<DuplicateNameException>(() => new EvmelixCSVFileReader(file, ',', '"', 0, true).ParseAllRows());
+            File.WriteAllText(file, "");
+            Assert.ThrowsAny<ArgumentException>(() => new EvmelixCSVFileReader(file, ',', '"', 0, true).ParseAllRows());
+        }
+
+        [Fact]
+        public void TraceNamesTheMethodThatCalledIt()
+        {
+            StringWriter written = new StringWriter();
+            TextWriterTraceListener listener = new TextWriterTraceListener(written);
+            Trace.Listeners.Add(listener);
+            try
+            {
+                Func.Trace("traced");
+                listener.Flush();
+            }
+            finally
+            {
+                Trace.Listeners.Remove(listener);
+            }
+            Assert.Contains("Evmelix.Tests.UpdaterRulesTests.TraceNamesTheMethodThatCalledIt: traced", written.ToString());
         }
 
         [Fact]

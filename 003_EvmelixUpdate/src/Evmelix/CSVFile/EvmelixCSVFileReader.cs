@@ -137,15 +137,14 @@ namespace Evmelix.CSVFile
                 currentLine = (string[])rowList[0];
                 // The first row fixes the column count: later rows with more fields are cut to it,
                 // and shorter rows leave the remaining cells DBNull. An empty file fails at
-                // rowList[0] and the catch returns an empty table.
+                // rowList[0], and that exception reaches the caller.
                 for (int cnt = 0; cnt < currentLine.Length; cnt++)
                 {
                     //Create new column.
                     DataColumn newColumn;
                     if (_firstRowIsColumnHeadings)
                     {
-                        // Duplicate heading names make Columns.Add throw; the catch then returns
-                        // the columns added so far with no rows.
+                        // Duplicate heading names make Columns.Add throw, to the caller.
                         newColumn = new DataColumn(currentLine[cnt]);
                     }
                     else
@@ -178,8 +177,6 @@ namespace Evmelix.CSVFile
                     newRow = null;
                 }
             }
-            catch(Exception)
-            { }
             finally
             {
                 //Close stram.
@@ -189,10 +186,9 @@ namespace Evmelix.CSVFile
             }
            
             //If first row is column headings then delete the first row of data.
-            if (this._firstRowIsColumnHeadings == true && outDataTab.Rows.Count > 1)
+            if (this._firstRowIsColumnHeadings == true && outDataTab.Rows.Count > 0)
             {
-                // Only done with more than one row, so a file holding just the headings keeps that
-                // row as data.
+                // A file holding just the headings gives a table with no rows.
                 outDataTab.Rows[0].Delete();
                 outDataTab.AcceptChanges();
             }
@@ -288,11 +284,11 @@ namespace Evmelix.CSVFile
                         else
                         {
                             // A quote toggles quoting and is normally dropped. It is kept as text
-                            // only past index 2 with a non-separator on both sides: in a,bc"d"ef,g
-                            // both quotes are kept, giving the field bc"d"ef.
+                            // only past the line's first character with a non-separator on both
+                            // sides: in a,bc"d"ef,g both quotes are kept, giving the field bc"d"ef.
                             inQuotes = !inQuotes;
                             // the tricky case of an embedded quote in the middle: a,bc"d"ef,g
-                            if (i > 2 //not on the begining of the line
+                            if (i > 0 //not on the begining of the line
                                     && nextLine.ToCharArray()[i - 1] != this._separatorStr //not at the begining of an escape sequence 
                                     && nextLine.Length > (i + 1) &&
                                     nextLine.ToCharArray()[i + 1] != this._separatorStr //not at the	end of an escape sequence
