@@ -32,7 +32,6 @@ namespace Evmelix.Logging
         private bool m_vieweronly;
         private bool m_istermserv;
         private DateSpawnType m_datespawn;
-        private string m_logDirectory;
 
         private string m_relativepath;
         private string m_termservname = "";
@@ -211,9 +210,7 @@ namespace Evmelix.Logging
             {
                 // Read again each time, so with DateSpawn Directory it follows the date and the
                 // current settings, as LogPath and LogFile do.
-                m_logDirectory = this.GetLogDirectory(DateTime.Today);
-
-                return m_logDirectory;
+                return this.GetLogDirectory(DateTime.Today);
             }
         }
 

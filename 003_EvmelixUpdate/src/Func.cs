@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Net.Sockets;
 using System.Globalization;
 using System.Linq;
@@ -738,19 +739,19 @@ namespace Evmelix.Update
         #endregion
         #region Tracing
         // None of the three is inlined, so the frames counted below stay as written.
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Trace(string msg)
         {
             _Trace(msg);
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Trace()
         {
             _Trace("");
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private static void _Trace(string msg)
         {
             // Frame 1 is the public Trace overload, so frame 2 is the method that called it.
