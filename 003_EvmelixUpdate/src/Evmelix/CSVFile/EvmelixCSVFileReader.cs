@@ -27,7 +27,7 @@ namespace Evmelix.CSVFile
         private bool _linesSkipped;
         /// <summary>
         /// Cleared at end of file and never reset, so a second ParseAllRows on the same instance
-        /// reads no rows and returns an empty table.
+        /// reads no rows and fails at rowList[0], as an empty file does.
         /// </summary>
         private bool _hasNextRow = true;
         private string _sourceFileName = string.Empty;
