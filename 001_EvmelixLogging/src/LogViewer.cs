@@ -107,7 +107,7 @@ namespace Evmelix.Logging
             else
             {
                 StringBuilder stringBuilder = new StringBuilder();
-                int annd = 0;
+                int linkStart = 0;
                 for (int i = 0; i < oldLogFiles.Length; i++)
                 {
                     if (i > 0)
@@ -117,11 +117,11 @@ namespace Evmelix.Logging
                     stringBuilder.Append((i + 1).ToString());
                     // Each link covers only the digits of its volume number and carries that
                     // file's path as LinkData.
-                    this.m_volumes.Links.Add(new LinkLabel.Link(annd, (i + 1).ToString().Length, oldLogFiles[i]));
+                    this.m_volumes.Links.Add(new LinkLabel.Link(linkStart, (i + 1).ToString().Length, oldLogFiles[i]));
                     // This advances past the number and the ", " that precedes the next one,
                     // matching the Append order. For three volumes the text is "1, 2, 3", with
                     // links at offsets 0, 3 and 6.
-                    annd += (i + 1).ToString().Length + ", ".Length;
+                    linkStart += (i + 1).ToString().Length + ", ".Length;
                 }
                 this.m_volumes.Text = stringBuilder.ToString();
             }

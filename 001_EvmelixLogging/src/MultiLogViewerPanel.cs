@@ -179,12 +179,12 @@ namespace Evmelix.Logging
         {
             this.m_logviewer.Panel1.Controls.Clear();
             this.m_logviewer.Panel2.Controls.Clear();
-            ILogViewer m_CurrentLogger = sender as ILogViewer;
-            this.m_CurrentLogger = m_CurrentLogger;
-            this.m_logviewer.Panel1.Controls.Add(m_CurrentLogger.ViewingPortal);
-            this.m_logviewer.Panel2.Controls.Add(m_CurrentLogger.Volumes);
+            ILogViewer viewer = sender as ILogViewer;
+            this.m_CurrentLogger = viewer;
+            this.m_logviewer.Panel1.Controls.Add(viewer.ViewingPortal);
+            this.m_logviewer.Panel2.Controls.Add(viewer.Volumes);
             // Hides the bottom half when the log has no linked volumes.
-            this.m_logviewer.Panel2Collapsed = m_CurrentLogger.Volumes.Links.Count == 0;
+            this.m_logviewer.Panel2Collapsed = viewer.Volumes.Links.Count == 0;
             this.m_logviewer.Refresh();
         }
 
@@ -207,11 +207,11 @@ namespace Evmelix.Logging
                     // backslash up to ".LOG" (case-sensitive), then after the first dot. For
                     // example, "C:\L\A.d1.LOG" has its backslash at 4 and ".LOG" at 9, giving
                     // "\A.d1" and then "d1".
-                    foreach (string str2 in oldLogFiles)
+                    foreach (string file in oldLogFiles)
                     {
-                        int pos = str2.LastIndexOf(@"\");
-                        int length = str2.IndexOf(".LOG") - pos;
-                        string item = str2.Substring(pos, length);
+                        int pos = file.LastIndexOf(@"\");
+                        int length = file.IndexOf(".LOG") - pos;
+                        string item = file.Substring(pos, length);
                         item = item.Substring(item.IndexOf(".") + 1);
                         if (!this.dateComboBox.Items.Contains(item))
                         {
@@ -223,12 +223,12 @@ namespace Evmelix.Logging
                 {
                     // Per-directory logs carry the date as the name of the folder holding each
                     // file.
-                    foreach (string str3 in oldLogFiles)
+                    foreach (string file in oldLogFiles)
                     {
-                        string str5 = Path.GetFileName(Path.GetDirectoryName(str3));
-                        if (!this.dateComboBox.Items.Contains(str5))
+                        string date = Path.GetFileName(Path.GetDirectoryName(file));
+                        if (!this.dateComboBox.Items.Contains(date))
                         {
-                            this.dateComboBox.Items.Add(str5);
+                            this.dateComboBox.Items.Add(date);
                         }
                     }
                 }

@@ -103,10 +103,10 @@ namespace Evmelix.Logging
         {
             this.m_logviewer.Panel1.Controls.Clear();
             this.m_logviewer.Panel2.Controls.Clear();
-            ILogViewer m_logger = sender as ILogViewer;
-            this.m_logviewer.Panel1.Controls.Add(m_logger.ViewingPortal);
-            this.m_logviewer.Panel2.Controls.Add(m_logger.Volumes);
-            this.m_logviewer.Panel2Collapsed = m_logger.Volumes.Links.Count == 0;
+            ILogViewer viewer = sender as ILogViewer;
+            this.m_logviewer.Panel1.Controls.Add(viewer.ViewingPortal);
+            this.m_logviewer.Panel2.Controls.Add(viewer.Volumes);
+            this.m_logviewer.Panel2Collapsed = viewer.Volumes.Links.Count == 0;
         }
 
         protected override void Dispose(bool disposing)
