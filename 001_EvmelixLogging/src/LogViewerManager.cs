@@ -26,9 +26,7 @@ namespace Evmelix.Logging
             System.Configuration.Configuration config =
                     ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
 
-            // The section is cast through object first because Configuration.GetSection returns a
-            // ConfigurationSection typed value.
-            ConfigurationSections.LoggerSection section = (ConfigurationSections.LoggerSection)(object)config.GetSection("loggers");
+            ConfigurationSections.LoggerSection section = (ConfigurationSections.LoggerSection)config.GetSection("loggers");
             return LoadViewerItems(section);
         }
 
