@@ -173,7 +173,7 @@ namespace Evmelix.Update
                 // True at the start of each batch; only a PRINT line met before any kept line
                 // becomes the batch description.
                 bool firstLine = true;
-                int debugCount = 1;
+                int partNumber = 1;
 
                 while (!streamReader.EndOfStream)
                 {
@@ -192,7 +192,7 @@ namespace Evmelix.Update
 
                             // Unnamed batches are numbered by emitted position, so the third batch
                             // emitted becomes "Part 3".
-                            if (batchDescription.Length == 0) batchDescription = "Part " + debugCount.ToString();
+                            if (batchDescription.Length == 0) batchDescription = "Part " + partNumber.ToString();
                             scripts.Add(new ScriptItem(scriptItem.Id, scriptItem.Name,
                                 BuildProgressMessage(progressDescription, batchDescription),
                                 stringBuilder.ToString(), scriptItem.ScriptZip, scriptItem.SchemaMin, scriptItem.SchemaMax, scriptItem.Tag)
@@ -203,7 +203,7 @@ namespace Evmelix.Update
 
                             stringBuilder = new System.Text.StringBuilder();
                             batchDescription = "";
-                            debugCount++;
+                            partNumber++;
                         }
 
                         firstLine = true;
@@ -242,9 +242,9 @@ namespace Evmelix.Update
                     // A trailing batch after a GO is numbered like the others; a script with no GO
                     // keeps an empty description, so its message is progressDescription plus
                     // "...".
-                    if (batchDescription.Length == 0 && debugCount > 1)
+                    if (batchDescription.Length == 0 && partNumber > 1)
                     {
-                        batchDescription = "Part " + debugCount.ToString();
+                        batchDescription = "Part " + partNumber.ToString();
                     }
                     scripts.Add(new ScriptItem(scriptItem.Id, scriptItem.Name, 
                         BuildProgressMessage(progressDescription, batchDescription),

@@ -425,9 +425,9 @@ namespace Evmelix.Update
             {
                 TimerEnabled(false);
                 m_result = 1;
-                Exception ex2 = null;
+                Exception rbEx = null;
 
-                // A failure while rolling back is held in ex2, so the original error is logged
+                // A failure while rolling back is held in rbEx, so the original error is logged
                 // first and the rollback error after it.
                 try
                 {
@@ -436,16 +436,16 @@ namespace Evmelix.Update
                         conn.RollbackTransaction();
                     }
                 }
-                catch (Exception ex3)
+                catch (Exception f)
                 {
-                    ex2 = ex3;
+                    rbEx = f;
                 }
                 
                 ErrorAndLog(ex, LogName);
 
-                if (ex2 != null)
+                if (rbEx != null)
                 {
-                    ErrorAndLog(ex2, LogName);
+                    ErrorAndLog(rbEx, LogName);
                 }
             }
             finally
@@ -861,9 +861,9 @@ namespace Evmelix.Update
                 // Every collation group is added to the progress total. The two RESET groups are
                 // then taken back off, because they run only on the failure path. Example: groups
                 // of 2+5+40+5+1+1+5 = 59, minus 1+5 = 53 extra steps.
-                foreach (KeyValuePair<string, ScriptItem[]> _fIxItem in collateScripts)
+                foreach (KeyValuePair<string, ScriptItem[]> _fixItem in collateScripts)
                 {
-                    base.SetProgressStepsAddAdditional(_fIxItem.Value.Length);
+                    base.SetProgressStepsAddAdditional(_fixItem.Value.Length);
                 }
 
                 collateScripts.TryGetValue("RESET CONSTRAINTS", out _scripts);

@@ -21,7 +21,7 @@ namespace Evmelix.CSVFile
         /// </summary>
         private StreamReader _CSVfile;
         private bool _firstRowIsColumnHeadings;
-        private char _separatorStr;
+        private char _separator;
         private char _quoteChar;
         private int _skipLines;
         private bool _linesSkipped;
@@ -41,7 +41,7 @@ namespace Evmelix.CSVFile
         {
             // This form treats the first row as data and skips no lines.
             this._sourceFileName = filename;      //Store filename.
-            this._separatorStr = DEFAULT_SEPARATOR;   //Set value of comma.
+            this._separator = DEFAULT_SEPARATOR;   //Set value of comma.
             this._quoteChar = DEFAULT_QUOTE_CHARACTER; //Set quotechar to double quote.
         }
 
@@ -53,7 +53,7 @@ namespace Evmelix.CSVFile
         public EvmelixCSVFileReader(string filename, bool firstRowIsColumnNames)
         {
             this._sourceFileName = filename;      //Store filename.
-            this._separatorStr = DEFAULT_SEPARATOR;   //Set value of comma.
+            this._separator = DEFAULT_SEPARATOR;   //Set value of comma.
             this._quoteChar = DEFAULT_QUOTE_CHARACTER; //Set quotechar to double quote.
             this._firstRowIsColumnHeadings = firstRowIsColumnNames; //Store firstRow logical
         }
@@ -67,7 +67,7 @@ namespace Evmelix.CSVFile
         public EvmelixCSVFileReader(string filename, char separator, bool firstRowIsColumnNames)
         {
             this._sourceFileName = filename;      //Store filename.
-            this._separatorStr = separator;   //Store seperator value
+            this._separator = separator;   //Store seperator value
             this._quoteChar = DEFAULT_QUOTE_CHARACTER; //Set quotechar to double quote.
             this._firstRowIsColumnHeadings = firstRowIsColumnNames; // Store firstRow logical.
         }
@@ -82,7 +82,7 @@ namespace Evmelix.CSVFile
         public EvmelixCSVFileReader(string filename, char separator, char quotechar, bool firstRowIsColumnNames)
         {
             this._sourceFileName = filename; //Store filename.
-            this._separatorStr = separator;  //Store seperator value.
+            this._separator = separator;  //Store seperator value.
             this._quoteChar = quotechar;  //Store quotechar value.
             this._skipLines = DEFAULT_SKIP_LINES;  //Set line number of 0 as header has been set.
             this._firstRowIsColumnHeadings = firstRowIsColumnNames; // Store firstRow logical.
@@ -99,7 +99,7 @@ namespace Evmelix.CSVFile
         public EvmelixCSVFileReader(string filename, char separator, char quotechar, int line, bool firstRowIsColumnNames)
         {
             this._sourceFileName = filename;  //Store filename.
-            this._separatorStr = separator;  //Store seperator value.
+            this._separator = separator;  //Store seperator value.
             this._quoteChar = quotechar;    //Store quotechar value.
             // A count of physical lines discarded before parsing; the heading row, if any, is the
             // first line after them.
@@ -289,16 +289,16 @@ namespace Evmelix.CSVFile
                             inQuotes = !inQuotes;
                             // the tricky case of an embedded quote in the middle: a,bc"d"ef,g
                             if (i > 0 //not on the begining of the line
-                                    && nextLine.ToCharArray()[i - 1] != this._separatorStr //not at the begining of an escape sequence 
+                                    && nextLine.ToCharArray()[i - 1] != this._separator //not at the begining of an escape sequence 
                                     && nextLine.Length > (i + 1) &&
-                                    nextLine.ToCharArray()[i + 1] != this._separatorStr //not at the	end of an escape sequence
+                                    nextLine.ToCharArray()[i + 1] != this._separator //not at the	end of an escape sequence
                             )
                             {
                                 appendable.Append(c);
                             }
                         }
                     }
-                    else if (c == _separatorStr && !inQuotes)
+                    else if (c == _separator && !inQuotes)
                     {
                         // An empty field between two separators becomes an empty string.
                         fields.Add(appendable.ToString());
