@@ -350,18 +350,17 @@ namespace Evmelix.Update
             if (loggers.Length > 0)
             {
                 Logging.ILogWriter l = loggers[0];
-                string MessageToLog = msg;
 
                 switch (lvl)
                 {
                     default:
-                        l.WriteError(MessageToLog);
+                        l.WriteError(msg);
                         break;
                     case LoggingLevel.Info:
-                        l.WriteMessage(MessageToLog);
+                        l.WriteMessage(msg);
                         break;
                     case LoggingLevel.Warning:
-                        l.WriteWarning(MessageToLog);
+                        l.WriteWarning(msg);
                         break;
                 }
             }
@@ -371,18 +370,17 @@ namespace Evmelix.Update
             if(m_logWriterGroup.Contains(logGroup))
             {
                 Logging.ILogWriter l = m_logWriterGroup[logGroup];
-                string MessageToLog = msg;
 
                 switch (lvl)
                 {
                     default:
-                        l.WriteError(MessageToLog);
+                        l.WriteError(msg);
                         break;
                     case LoggingLevel.Info:
-                        l.WriteMessage(MessageToLog);
+                        l.WriteMessage(msg);
                         break;
                     case LoggingLevel.Warning:
-                        l.WriteWarning(MessageToLog);
+                        l.WriteWarning(msg);
                         break;
                 }
             }
@@ -484,7 +482,7 @@ namespace Evmelix.Update
             command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@resource_id", userId));
             command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@patient_id", patientId));
             command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@item", item));
-            command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@computer", (object)computer));
+            command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@computer", computer));
             command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@time_start", startTime));
             // DateTime.MinValue means "no end time" and is stored as NULL.
             command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@time_end", endTime == DateTime.MinValue ? DBNull.Value : (object)endTime));

@@ -1342,7 +1342,7 @@ namespace Evmelix.Update
             }
 
             schemaMin = settings.Attributes["schemaMin"].Value == "" ? 0 : Convert.ToInt32( settings.Attributes["schemaMin"].Value);
-            schemaMax = settings.Attributes["schemaMax"].Value == "" ? 0 : Convert.ToInt32( settings.Attributes["schemaMax"].Value); ;
+            schemaMax = settings.Attributes["schemaMax"].Value == "" ? 0 : Convert.ToInt32( settings.Attributes["schemaMax"].Value);
 
             return new ScriptItem(scriptName, "", scriptZip, schemaMin, schemaMax);
         }

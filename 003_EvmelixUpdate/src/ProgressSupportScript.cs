@@ -124,7 +124,7 @@ namespace Evmelix.Update
 
 						if (!string.IsNullOrEmpty(supportScripts[0].PreEvent))
 						{
-							UpdateCurrentTask(string.Format("  Processing...", new object[] { }));
+							UpdateCurrentTask("  Processing...");
 							Func.LogWriteRaw(string.Format("  Processing event: {0}", supportScripts[0].PreEvent), LogName);
 
 							ISupportScriptEvent supportScriptEvent = (ISupportScriptEvent)Assembly.GetExecutingAssembly().CreateInstance(MethodBase.GetCurrentMethod().DeclaringType.Namespace + "." + supportScripts[0].PreEvent);
@@ -132,7 +132,7 @@ namespace Evmelix.Update
 						}
 						if (!string.IsNullOrEmpty(supportScripts[0].PostEvent))
 						{
-							UpdateCurrentTask(string.Format("  Processing...", new object[] { }));
+							UpdateCurrentTask("  Processing...");
 							Func.LogWriteRaw(string.Format("  Processing event: {0}", supportScripts[0].PostEvent), LogName);
 
 							ISupportScriptEvent supportScriptEvent = (ISupportScriptEvent)Assembly.GetExecutingAssembly().CreateInstance(MethodBase.GetCurrentMethod().DeclaringType.Namespace + "." + supportScripts[0].PostEvent);
@@ -184,7 +184,7 @@ namespace Evmelix.Update
 							}
 							else
 							{
-								UpdateCurrentTask(string.Format("  Processing...", new object[] { }));
+								UpdateCurrentTask("  Processing...");
 								Func.LogWriteRaw(string.Format("  Processing event: {0}", supportScripts[0].PreEvent), LogName);
 
 								ISupportScriptEvent supportScriptEvent = (ISupportScriptEvent)Assembly.GetExecutingAssembly().CreateInstance(MethodBase.GetCurrentMethod().DeclaringType.Namespace + "." + supportScripts[0].PreEvent);
@@ -225,7 +225,7 @@ namespace Evmelix.Update
 						// have run.
 						if (!string.IsNullOrEmpty(supportScripts[0].PostEvent) && postEventScripts == null)
 						{
-							UpdateCurrentTask(string.Format("  Processing...", new object[] { }));
+							UpdateCurrentTask("  Processing...");
 							Func.LogWriteRaw(string.Format("  Processing event: {0}", supportScripts[0].PostEvent), LogName);
 
 							ISupportScriptEvent supportScriptEvent = (ISupportScriptEvent)Assembly.GetExecutingAssembly().CreateInstance(MethodBase.GetCurrentMethod().DeclaringType.Namespace + "." + supportScripts[0].PostEvent);

@@ -19,7 +19,7 @@ namespace Evmelix.Update
         /// <summary>
         /// Evaluated once at type load; any non-zero result counts as a remote session.
         /// </summary>
-        private static readonly bool _remoteSession = Evmelix.Update.Registry.GetSystemMetrics(smRemoteSession) > 0;
+        private static readonly bool _remoteSession = GetSystemMetrics(smRemoteSession) > 0;
 
         #region RDS
 
@@ -242,8 +242,7 @@ namespace Evmelix.Update
 
         public static string[] GetConfigurationIDs()
         {
-            string[] configNos = GetSubKeyNames(KeyConfigurations, true);
-            return configNos;
+            return GetSubKeyNames(KeyConfigurations, true);
         }
 
         public static string GetConfigurationDescription(string configId)
@@ -340,7 +339,7 @@ namespace Evmelix.Update
         /// </summary>
         private static int MmToInchHundreths(int mm)
         {
-            return Convert.ToInt32(Math.Round(((double)mm) * Registry.MmToInchHundrethsMultiplier));
+            return Convert.ToInt32(Math.Round(mm * Registry.MmToInchHundrethsMultiplier));
         }
 
         public static void IniWriteValue(string filePath, string section, string key, string value)

@@ -189,7 +189,7 @@ namespace Evmelix.Update
                         reportFile = Path.Combine(
                             Path.Combine(
                             Path.Combine(PublicDocumentsDir, @"Documents"), @"EVMELIX\MOBILITY"),
-                            "SCHEMA_LOG.LOG").Replace("\\", @"\");
+                            "SCHEMA_LOG.LOG");
 
                         throw new Exception(
                             string.Format("ERROR: {0}\r\nCheck: {1}", section, reportFile));
