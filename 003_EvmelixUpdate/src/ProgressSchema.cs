@@ -741,17 +741,17 @@ namespace Evmelix.Update
 
                 // Levels are bucketed into ranges. Example: 105 maps to SQL_2008. Any value from
                 // 90 to 99 therefore counts as already correct.
-                if (compatLevelCurrentNum < 80)
+                if (compatLevelCurrentNum < (int)DbCompatibilityLevel.SQL_2000)
                     compatLevelCurrent = DbCompatibilityLevel.Pre_SQL_2000;
-                else if (compatLevelCurrentNum < 90)
+                else if (compatLevelCurrentNum < (int)DbCompatibilityLevel.SQL_2005)
                     compatLevelCurrent = DbCompatibilityLevel.SQL_2000;
-                else if (compatLevelCurrentNum < 100)
+                else if (compatLevelCurrentNum < (int)DbCompatibilityLevel.SQL_2008)
                     compatLevelCurrent = DbCompatibilityLevel.SQL_2005;
-                else if (compatLevelCurrentNum < 110)
+                else if (compatLevelCurrentNum < (int)DbCompatibilityLevel.SQL_2012)
                     compatLevelCurrent = DbCompatibilityLevel.SQL_2008;
-                else if (compatLevelCurrentNum < 120)
+                else if (compatLevelCurrentNum < (int)DbCompatibilityLevel.SQL_2014)
                     compatLevelCurrent = DbCompatibilityLevel.SQL_2012;
-                else if (compatLevelCurrentNum < 130)
+                else if (compatLevelCurrentNum < (int)DbCompatibilityLevel.Post_SQL_2014)
                     compatLevelCurrent = DbCompatibilityLevel.SQL_2014;
                 else
                     compatLevelCurrent = DbCompatibilityLevel.Post_SQL_2014;

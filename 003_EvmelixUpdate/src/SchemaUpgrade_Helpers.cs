@@ -46,7 +46,7 @@ namespace Evmelix.Update
 
                 // Only configuration 99 gets the PrepareForUpgrade pass, and it runs before the
                 // schema pass. Every other id goes straight to PreUpgradeSchema.
-                if (config == "99")
+                if (config == Registry.MobilityConfiguration)
                 {
                     returnVal = GenerateMobilityScripts(config, name, svr, db,
                         PrepareDatabaseType.PrepareForUpgrade, logName);
