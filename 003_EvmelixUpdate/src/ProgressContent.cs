@@ -823,7 +823,7 @@ namespace Evmelix.Update
             // clears descendants first.
             String sqlDeleteCategory = "delete from md_pated_category where category_name = '{0}' and category_id not in (select parent_id from md_pated_category)";
             String sqlDeleteCategoryLeaflets = "delete from md_pated_leaflet where category_id = (select top 1 category_id from md_pated_category where category_id not in (select parent_id from md_pated_category) and category_name = '{0}'";
-            String sqlSelectSubcetagories = "select category_name from md_pated_category where parent_id = (select top 1 category_id from md_pated_category where category_name = '{0}'";
+            String sqlSelectSubcategories = "select category_name from md_pated_category where parent_id = (select top 1 category_id from md_pated_category where category_name = '{0}'";
             String sqlDeleteLeaflet = "delete from md_pated_leaflet where leaflet_name = '{1}' and category_id = (select top 1 category_id from md_pated_category where category_name = '{0}'";
             String sqlSelectCategory = "select top 1 category_id from md_pated_category where category_id not in (select parent_id from md_pated_category) and category_name = '{0}'";
             String sqlSelectLeaflet = "select top 1 pated_leaflet_id from md_pated_leaflet where leaflet_name = '{1}' and category_id = (select top 1 category_id from md_pated_category where category_name = '{0}'";
@@ -837,7 +837,7 @@ namespace Evmelix.Update
                 // Descendants go first. The category's own leaflets are deleted next, while its
                 // row still exists, since the leaflet lookup needs that row. The category itself
                 // goes last.
-                DeleteCategory(conn, sqlDeleteCategory, sqlDeleteCategoryLeaflets, sqlSelectSubcetagories, item.Path);
+                DeleteCategory(conn, sqlDeleteCategory, sqlDeleteCategoryLeaflets, sqlSelectSubcategories, item.Path);
 
                 String deleteSql = this.BuildSqlCategoryPath(sqlDeleteCategory, "", item.Path);
                 String deleteMoreSql = this.BuildSqlCategoryPath(sqlDeleteCategoryLeaflets, ")", item.Path);
@@ -959,17 +959,17 @@ namespace Evmelix.Update
         /// emptied, then its leaflets are deleted, then the child itself. The category at
         /// categoryPath is left for the caller.
         /// </summary>
-        private void DeleteCategory(SQL conn, String sqlDeleteCategory, String sqlDeleteCategoryLeaflets, String sqlSelectSubcetagories, String categoryPath)
+        private void DeleteCategory(SQL conn, String sqlDeleteCategory, String sqlDeleteCategoryLeaflets, String sqlSelectSubcategories, String categoryPath)
         {
             String deleteSql = "";
             String deleteMoreSql = "";
 
-            String sql = BuildSqlCategoryPath(sqlSelectSubcetagories, ")", categoryPath);
+            String sql = BuildSqlCategoryPath(sqlSelectSubcategories, ")", categoryPath);
             DataSet ds = conn.GetDataSet(sql, "SubCategories");
 
             foreach (DataRow row in ds.Tables[0].Rows)
             {
-                DeleteCategory(conn, sqlDeleteCategory, sqlDeleteCategoryLeaflets, sqlSelectSubcetagories, categoryPath + m_patEdSeparator + row[0]);
+                DeleteCategory(conn, sqlDeleteCategory, sqlDeleteCategoryLeaflets, sqlSelectSubcategories, categoryPath + m_patEdSeparator + row[0]);
 
                 deleteSql = BuildSqlCategoryPath(sqlDeleteCategory, "", categoryPath + m_patEdSeparator + row[0]);
                 deleteMoreSql = BuildSqlCategoryPath(sqlDeleteCategoryLeaflets, ")", categoryPath + m_patEdSeparator + row[0]);
@@ -997,7 +997,7 @@ namespace Evmelix.Update
             String sqlPathOld = "";
             String sqlPathNew = "";
             String sqlParentPath = "";
-            String sqlParentPath2 = "";
+            String sqlPatedCategoryId = "";
 
             if (oldPath.Length > 0 && newPath.Length == 0)
             {
@@ -1022,9 +1022,9 @@ namespace Evmelix.Update
                     sqlPathOld = this.BuildSqlCategoryPath(sqlCheckNewPath, "", sqlParentPath);
                     sqlParentPath += m_patEdSeparator + nodeName;
                     sqlPathNew = this.BuildSqlCategoryPath(sqlCheckNewPath, "", sqlParentPath);
-                    sqlParentPath2 = this.BuildSqlCategoryPath(sqlCheckOldPath, "", sqlParentPath);
+                    sqlPatedCategoryId = this.BuildSqlCategoryPath(sqlCheckOldPath, "", sqlParentPath);
 
-                    sql = String.Format(sqlUpdateCategory, sqlPathOld, sqlPathNew, sqlParentPath2);
+                    sql = String.Format(sqlUpdateCategory, sqlPathOld, sqlPathNew, sqlPatedCategoryId);
                     cmd.CommandText = sql;
                     cmd.Parameters["@categoryName"].Value = nodeName;
                     conn.ExecuteNonQuery(cmd);
@@ -1049,9 +1049,9 @@ namespace Evmelix.Update
                     // it, under its new name. Example: renaming A, B to A, C, D looks up A at top
                     // level, then B under A (named C), then D under A, C (named D).
                     sqlPathNew = this.BuildSqlCategoryPath(sqlCheckNewPath, "", sqlParentPath + m_patEdSeparator + ((i >= fromPaths.Length) ? nodeName : fromPaths.GetValue(i)));
-                    sqlParentPath2 = this.BuildSqlCategoryPath(sqlCheckOldPath, "", sqlParentPath + m_patEdSeparator + ((i >= fromPaths.Length) ? nodeName : fromPaths.GetValue(i)));
+                    sqlPatedCategoryId = this.BuildSqlCategoryPath(sqlCheckOldPath, "", sqlParentPath + m_patEdSeparator + ((i >= fromPaths.Length) ? nodeName : fromPaths.GetValue(i)));
 
-                    sql = String.Format(sqlUpdateCategory, sqlPathOld, sqlPathNew, sqlParentPath2);
+                    sql = String.Format(sqlUpdateCategory, sqlPathOld, sqlPathNew, sqlPatedCategoryId);
                     cmd.CommandText = sql;
                     cmd.Parameters["@categoryName"].Value = nodeName;
                     conn.ExecuteNonQuery(cmd);

@@ -331,15 +331,15 @@ namespace Evmelix.Update
         private const uint IeZoomShrinkToFit = 100000;
         private const int DMPAPER_A4 = 9;
         private const int DMBIN_AUTO = 7;
-        private const double MmToInchHundrethsMultiplier = 3.937d;
+        private const double MmToInchHundredthsMultiplier = 3.937d;
 
         /// <summary>
         /// Rounds to the nearest hundredth of an inch: 10 mm is 39.37, giving 39; 25 mm is 98.425,
         /// giving 98.
         /// </summary>
-        private static int MmToInchHundreths(int mm)
+        private static int MmToInchHundredths(int mm)
         {
-            return Convert.ToInt32(Math.Round(mm * Registry.MmToInchHundrethsMultiplier));
+            return Convert.ToInt32(Math.Round(mm * Registry.MmToInchHundredthsMultiplier));
         }
 
         public static void IniWriteValue(string filePath, string section, string key, string value)
